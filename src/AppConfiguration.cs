@@ -16,6 +16,7 @@ internal sealed record AppConfiguration(
     private static int isolatedPort = 3093;
 
     internal static int Port => isolatedPort;
+    internal static string BundledBuild => throw new NotImplementedException(); // PENDING
 
     /// <summary>
     /// Accepts only ports 1024–65535 other than the default, and only once

@@ -26,12 +26,12 @@ internal static class ContentFeedReader {
         // The optional TimeProvider drives all the timers, so a supplied clock controls when they
         // fire.
         clock ??= TimeProvider.System;
-        using var total = new CancellationTokenSource(
-            TotalLimit, clock);
+        using var total = clock.CreateCancellationTokenSource(
+            TotalLimit);
         using var operation = CancellationTokenSource
             .CreateLinkedTokenSource(token, total.Token);
-        using var headers = new CancellationTokenSource(
-            HeaderLimit, clock);
+        using var headers = clock.CreateCancellationTokenSource(
+            HeaderLimit);
         using var headerOperation = CancellationTokenSource
             .CreateLinkedTokenSource(operation.Token, headers.Token);
         HttpResponseMessage response;
@@ -67,15 +67,15 @@ internal static class ContentFeedReader {
                 "The update information is too large.");
         }
 
-        using var inactivity = new CancellationTokenSource(
-            InactivityLimit, clock);
+        using var inactivity = clock.CreateCancellationTokenSource(
+            InactivityLimit);
         using var readOperation = CancellationTokenSource
             .CreateLinkedTokenSource(
                 operation.Token, inactivity.Token);
         try {
             Stream stream = await response.Content.ReadAsStreamAsync(
                 readOperation.Token);
-            await using (stream) {
+            using (stream) {
                 using var output = new MemoryStream();
                 var buffer = new byte[8192];
                 int count;

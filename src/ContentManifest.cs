@@ -26,6 +26,7 @@ internal sealed record ContentManifest(
     /// Produces 64 lowercase hex characters, the exact form that Hash accepts.
     /// </summary>
     internal static string Digest(ReadOnlySpan<byte> bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+    internal static ContentManifest Parse(byte[] envelope, RSA key) => throw new NotImplementedException(); // PENDING
     internal static RSA PublicKey()
     {
         using var raw = typeof(ContentManifest).Assembly.GetManifestResourceStream("Caldevo.ContentUpdatePublicKey") ?? throw new InvalidOperationException("The content update verification key is missing.");

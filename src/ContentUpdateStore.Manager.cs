@@ -123,7 +123,7 @@ internal sealed class ContentUpdateStore
   // Inventory walks the whole installed tree and still fails on unexpected or missing files.
   // Retained files are only counted through the callback, while the rest are hashed, so the phase
   // still reaches current.Files.Count.
-  await VerifyFileHashesAsync(CollectInventory(Configuration.RuntimeDirectory,current,token,true,file=>{if(retainedPaths.Contains(file.Path))currentFiles.FileComplete();}).Where(entry=>!retainedPaths.Contains(entry.File.Path)),token,currentFiles.FileComplete);
+  await VerifyFileHashesAsync(CollectInventory(Configuration.RuntimeDirectory,current,token,true,file=>{if(retainedPaths.Contains(file.Path))currentFiles.FileComplete();}).Where(entry=>!retainedPaths.Contains(entry.File.Path)),token,()=>currentFiles.FileComplete());
   // An existing journal blocks preparation because an earlier update has not finished recovering.
   VerifyBuildId(Configuration.RuntimeDirectory,current);EnsureOwned();if(File.Exists(Journal))throw new InvalidOperationException("An earlier update must finish recovering before another update can start.");
   // Needs the full target size plus a 64 MiB margin on the update root's drive; for example, 100
@@ -158,7 +158,7 @@ internal sealed class ContentUpdateStore
    {
     cancellation.ThrowIfCancellationRequested();
     string source=Resolve(Configuration.RuntimeDirectory,file.Path);
-    await using var input=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read,64*1024,true);
+    using var input=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read,64*1024,true);
     await CopyVerifiedAsync(input,destinations[file.Path],file,cancellation);
     localCopy.FileComplete();
    });
@@ -178,7 +178,7 @@ internal sealed class ContentUpdateStore
    updatedFiles.Start();
    // The staged tree must match the target exactly, with no extra files, no .next/cache and a
    // matching BUILD_ID.
-   await VerifyInventoryAsync(runtime,target,token,verified:updatedFiles.FileComplete);
+   await VerifyInventoryAsync(runtime,target,token,verified:()=>updatedFiles.FileComplete());
     // If the active manifest changed while staging, the staged result was built from stale inputs
     // and is refused.
     if(Current(baseline,key).PayloadSha256!=current.PayloadSha256)throw ContentManifest.Invalid();
@@ -263,7 +263,7 @@ internal sealed class ContentUpdateStore
   Safe(destination);using IncrementalHash hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
   // CreateNew refuses to overwrite an existing destination, so each staged file is written exactly
   // once.
-  await using FileStream output=new(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,true);
+  using FileStream output=new(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,true);
   byte[] buffer=System.Buffers.ArrayPool<byte>.Shared.Rent(65536);
   try
   {
@@ -332,7 +332,7 @@ internal sealed class ContentUpdateStore
   await Parallel.ForEachAsync(files,new ParallelOptions{MaxDegreeOfParallelism=12,CancellationToken=token},async(entry,cancellation)=>
   {
    cancellation.ThrowIfCancellationRequested();Safe(entry.FullName);
-   await using FileStream input=new(entry.FullName,FileMode.Open,FileAccess.Read,FileShare.Read,65536,true);
+   using FileStream input=new(entry.FullName,FileMode.Open,FileAccess.Read,FileShare.Read,65536,true);
    if(input.Length!=entry.File.Bytes||Convert.ToHexString(await SHA256.HashDataAsync(input,cancellation)).ToLowerInvariant()!=entry.File.Sha256)throw ContentManifest.Invalid();
    verified?.Invoke();
   });

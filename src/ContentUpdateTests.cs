@@ -576,7 +576,7 @@ internal static class ContentUpdateTests
             {
                 try
                 {
-                    await ContentUpdateStore.ReadFeedAsync(missingFeed);
+                    await ContentUpdateStore.ReadFeedAsync(missingFeed, CancellationToken.None);
                     throw new Exception("Missing content feed was treated as current");
                 }
                 catch (HttpRequestException)

@@ -186,6 +186,8 @@ internal sealed class MainForm : Form
     /// 1280×850 window dragged so that only a 60-pixel-wide strip remains on a monitor counts as
     /// off screen.
     /// </summary>
+    internal bool ContentUpdateCompleted { get; set; } // PENDING
+    internal void ShowDialog(string title, string text) => throw new NotImplementedException(); // PENDING
     internal bool KitchenOnScreen => Screen.AllScreens.Any(screen =>
     {
         var visible = Rectangle.Intersect(screen.WorkingArea, Bounds);
@@ -1098,7 +1100,7 @@ internal sealed class MainForm : Form
     internal async Task CaptureIsolatedKitchenAsync(string path)
     {
         if (!NativeNormalReopenTests.ScopeVerified || browser?.CoreWebView2 is not { } core) throw new InvalidOperationException("An isolated fixture is required.");
-        await using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         await core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, output);
     }
 
@@ -1140,7 +1142,7 @@ internal sealed class MainForm : Form
     protected override void OnHandleDestroyed(EventArgs args)
     {
         activation.Unmark(activationHandle);
-        activationHandle = nint.Zero;
+        activationHandle = IntPtr.Zero;
         base.OnHandleDestroyed(args);
     }
 
@@ -1301,7 +1303,7 @@ internal sealed class MainForm : Form
         http.Content = new StringContent(payload.GetRawText(), Encoding.UTF8, "application/json");
         using var response = await client.SendAsync(http, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, transfer);
         if (!OwnedImportCurrent() || !response.IsSuccessStatusCode) throw new InvalidOperationException();
-        await using var stream = await response.Content.ReadAsStreamAsync(transfer);
+        using var stream = await response.Content.ReadAsStreamAsync(transfer);
         using var buffer = new MemoryStream();
         var chunk = new byte[8192];
         int read;

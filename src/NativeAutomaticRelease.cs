@@ -86,7 +86,7 @@ internal static class NativeAutomaticRelease {
   if(the.GetProperty("url").GetString()!="/api/ai-updates/download/android"||the.GetProperty("packageId").GetString()!="com.caldevo.ai"||the.GetProperty("versionName").GetString()!=windows.NativeVersion+"-development"||the.GetProperty("versionCode").GetInt32()<=0||the.GetProperty("certificateSha256").GetString()?.ToLowerInvariant()!="3ffa6e45424cecf49df682baeeeb267832d535826002b269a133f6af70cfb132"||name!="CyreMex-Android-INDEPENDENT-DEVELOPMENT-"+windows.NativeVersion+".apk"||!Regex.IsMatch(digest,"^[a-fA-F0-9]{64}$")||bytes<=0||bytes>512L*1024*1024)throw new InvalidOperationException("The cached Android update information could not be verified.");
  // FileShare.Read keeps other writers out while the file is open, so the bytes that get hashed are
  // the bytes that were measured.
- var path=Path.Combine(directory,name);UpdatePaths.RequireRealAncestors(path);await using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
+ var path=Path.Combine(directory,name);UpdatePaths.RequireRealAncestors(path);using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
  // The length check short-circuits, so a file of the wrong size is never hashed.
  if(stream.Length!=bytes||!Convert.ToHexString(await SHA256.HashDataAsync(stream,cancellationToken)).Equals(digest,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("The cached Android update failed its integrity check.");
 }
@@ -94,5 +94,5 @@ internal static class NativeAutomaticRelease {
  /// Files that are empty or larger than 64 KiB are rejected before parsing, and nesting beyond 12
  /// levels fails the parse. The caller owns and disposes the returned document.
  /// </summary>
- static async Task<JsonDocument> ReadAsync(string file,CancellationToken cancellationToken){UpdatePaths.RequireRealAncestors(file);await using var stream=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read);if(stream.Length<1||stream.Length>65536)throw new InvalidOperationException("The installed update information could not be verified.");return await JsonDocument.ParseAsync(stream,new JsonDocumentOptions{MaxDepth=12},cancellationToken);}
+ static async Task<JsonDocument> ReadAsync(string file,CancellationToken cancellationToken){UpdatePaths.RequireRealAncestors(file);using var stream=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read);if(stream.Length<1||stream.Length>65536)throw new InvalidOperationException("The installed update information could not be verified.");return await JsonDocument.ParseAsync(stream,new JsonDocumentOptions{MaxDepth=12},cancellationToken);}
 }

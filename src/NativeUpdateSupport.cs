@@ -86,7 +86,7 @@ internal sealed class NativeUpdateInstaller
         UpdatePaths.RequireRealAncestors(folder);
         string metadata = Path.Combine(folder, "cyremex-update.json");
         UpdatePaths.RequireRealAncestors(metadata);
-        await using FileStream stream = new(metadata, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using FileStream stream = new(metadata, FileMode.Open, FileAccess.Read, FileShare.Read);
         // The size is checked from the stream length before anything is read, so an oversized file
         // is refused without being loaded.
         if (stream.Length > 65536) throw new InvalidOperationException("The update information is too large.");
@@ -120,7 +120,7 @@ internal sealed class NativeUpdateInstaller
             {
                 string source = Path.Combine(sourceFolder, package.FileName);
                 UpdatePaths.RequireRealAncestors(source);
-                await using FileStream input = new(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 64, true);
+                using FileStream input = new(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 64, true);
                 // CopyAsync enforces the exact declared byte count during the copy, not only
                 // afterwards.
                 await CopyAsync(input, path, package.Bytes, progress, cancellationToken);
@@ -138,7 +138,7 @@ internal sealed class NativeUpdateInstaller
                 // header passes here and is caught by CopyAsync's byte count.
                 if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentLength is long length && length != package.Bytes)
                     throw new InvalidOperationException("The development update package changed. Check for updates again.");
-                await using Stream input = await response.Content.ReadAsStreamAsync(cancellationToken);
+                using Stream input = await response.Content.ReadAsStreamAsync(cancellationToken);
                 await CopyAsync(input, path, package.Bytes, progress, cancellationToken);
                 if (!healthy()) throw new InvalidOperationException("The app's update service changed while downloading.");
             }
@@ -185,7 +185,7 @@ internal sealed class NativeUpdateInstaller
         // When Content-Length is absent, the lifted comparison with null is false, so only the
         // loop below enforces the limit.
         if (response.Content.Headers.ContentLength > maximum) throw new InvalidOperationException("The update information is too large.");
-        await using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using MemoryStream output = new();
         byte[] buffer = new byte[8192];
         int read;
@@ -207,7 +207,7 @@ internal sealed class NativeUpdateInstaller
     {
         // CreateNew makes the copy fail if a file already exists at destination, so an existing
         // file is never overwritten or appended to.
-        await using FileStream output = new(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 64, true);
+        using FileStream output = new(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 64, true);
         byte[] buffer = new byte[1024 * 64];
         long received = 0;
         int read;

@@ -62,8 +62,7 @@ internal static class RecipeSaverMainReview
         }
     }
 }
-#if DEBUG
-/// <summary>Debug-only checks.</summary>
+/// <summary>Checks of the main review script, run by RecipeSaverNativeTests.</summary>
 internal static class RecipeSaverMainReviewTests
 {
     internal static async Task Run(Action<bool, string> check, CancellationToken token)
@@ -146,4 +145,3 @@ internal static class RecipeSaverMainReviewTests
             "main DOM acknowledgement preserves retained document and div receipts with exact loaded ID visibility checks");
     }
 }
-#endif

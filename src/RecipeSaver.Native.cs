@@ -11,6 +11,7 @@ using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
@@ -347,7 +348,7 @@ internal static class RecipeSaverNativeHost
                         ".",
                         RecipeSaverPipe.Name,
                         PipeDirection.InOut,
-                        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                        PipeOptions.Asynchronous);
                     try
                     {
                         // A 400 ms timeout reports that no server is listening yet. Any other
@@ -449,6 +450,18 @@ internal static class RecipeSaverPipe
         + Process.GetCurrentProcess().SessionId;
 
     /// <summary>
+    /// .NET Framework's form of PipeOptions.CurrentUserOnly for a pipe server: only the current
+    /// user may open it. A client checks the server's user through TrustedPeer instead.
+    /// </summary>
+    internal static PipeSecurity CurrentUserOnly()
+    {
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(
+            WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
+        return security;
+    }
+
+    /// <summary>
     /// When server is true the peer is the pipe's server process; otherwise it is the client. Any
     /// exception counts as untrusted.
     /// </summary>
@@ -512,16 +525,17 @@ internal sealed class RecipeSaverServer : IDisposable
             {
                 // A maximum of one instance serves a single client at a time, and each pass
                 // creates a fresh pipe.
-                await using var pipe = new NamedPipeServerStream(
+                using var pipe = new NamedPipeServerStream(
                     RecipeSaverPipe.Name,
                     PipeDirection.InOut,
                     1,
                     PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly,
+                    PipeOptions.Asynchronous,
                     16 * 1024,
-                    16 * 1024);
+                    16 * 1024,
+                    RecipeSaverPipe.CurrentUserOnly());
                 await pipe.WaitForConnectionAsync(this.lifetime.Token);
-                // An untrusted client gets no reply at all, and await using disposes the pipe as
+                // An untrusted client gets no reply at all, and using disposes the pipe as
                 // the loop continues.
                 if (!RecipeSaverPipe.TrustedPeer(pipe, false))
                 {

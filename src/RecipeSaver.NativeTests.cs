@@ -258,9 +258,9 @@ internal static class RecipeSaverNativeTests
             // The GUID in "N" form makes the pipe name unique for each run, so it cannot collide
             // with a running app or another test.
             var pipeName = "CyreMex.RecipeSaver.Test." + Guid.NewGuid().ToString("N");
-            // Both ends allow the current user only. The server allows a single instance.
-            await using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous))
-            await using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous))
+            // The server allows the current user only and a single instance; each end checks its peer below.
+            using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, RecipeSaverPipe.CurrentUserOnly()))
+            using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
             {
                 // The server wait starts before the client connects, and both are awaited, so each
                 // side is connected before peer checks run.

@@ -179,12 +179,12 @@ internal static class NativeSelectedRelease
         UpdatePaths.RequireRealAncestors(output);
         // Uses a 65,536-byte buffer with asynchronous I/O; FileShare.Read keeps writers out of the
         // source until the copy has been hashed.
-        await using (var stream = new FileStream(selected, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, true))
+        using (var stream = new FileStream(selected, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, true))
         {
             if (stream.Length != bytes) throw new InvalidOperationException("A selected update file has the wrong size.");
             // The Progress instance has no handler, so copy progress reports are discarded.
             await NativeUpdateInstaller.CopyAsync(stream, output, bytes, new Progress<int>(), cancellationToken);
-            await using var verification = new FileStream(output, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var verification = new FileStream(output, FileMode.Open, FileAccess.Read, FileShare.Read);
             if (!Convert.ToHexString(await SHA256.HashDataAsync(verification, cancellationToken)).Equals(digest, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("A selected update file failed its integrity check.");
         }

@@ -99,6 +99,8 @@ static class WindowsNative
     internal static extern bool CryptUnprotectData(ref DataBlob input, IntPtr description, IntPtr entropy, IntPtr reserved, IntPtr prompt, uint flags, out DataBlob output);
     [DllImport("kernel32.dll")]
     internal static extern IntPtr LocalFree(IntPtr memory);
+    /// <summary>CRYPTPROTECT_UI_FORBIDDEN: DPAPI fails rather than showing any prompt.</summary>
+    internal const uint CryptProtectUiForbidden = 0x1;
     /// <summary>
     /// Turns a false return into a Win32Exception with the last error, which is meaningful only for
     /// imports declared with SetLastError.

@@ -289,8 +289,8 @@ static class SingleInstanceActivationTests
                 out bool owner);
             if (!owner) return 90;
             ApplicationConfiguration.Initialize();
-            using var form = new MainForm(new AppConfiguration(folder, folder), testMode: true,
-                activation: activation);
+            using var form = new MainForm(new AppConfiguration(folder, folder), activationTestOnly: true,
+                testActivation: activation);
             using var timeout = new System.Windows.Forms.Timer { Interval = 12000 };
             using var startup = new System.Windows.Forms.Timer { Interval = 800 };
             // Fires when Receive accepts the message. The report records whether the restored form
