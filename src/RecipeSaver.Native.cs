@@ -24,7 +24,7 @@ namespace CyreMex.Windows;
 internal static class RecipeSaverProtocol
 {
     internal const string HostName = "com.caldevo.ai.recipe_saver";
-    internal const string ExtensionOrigin = "chrome-extension://EXTENSION_ID_PLACEHOLDER/";
+    internal const string ExtensionOrigin = "chrome-extension://hahoelepdmdndpdbchlajecldfpjjnlb/";
     /// <summary>
     /// Limits the extension's request, the host's forwarded copy of it, and, through the journal's
     /// 256-entry cap, the request count it can hold.
