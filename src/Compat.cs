@@ -10,12 +10,16 @@ internal static class Compat {
     extension(Path) {
         /// <summary>
         /// True for a drive path with a root separator (C:\x) and for UNC or device paths (\\x,
-        /// \?\x); false for relative, drive-relative (C:x) and rooted-only (\x) paths.
+        /// \?\x); false for relative, drive-relative (C:x) and rooted-only (\x) paths. Where '/'
+        /// is the directory separator (Mono outside Windows), a path from its root (/x) too.
         /// </summary>
         internal static bool IsPathFullyQualified(string path) {
             static bool Separator(char c) => c is '\\' or '/';
             if (path.Length < 2) {
                 return false;
+            }
+            if (path[0] == '/' && Path.DirectorySeparatorChar == '/') {
+                return true;
             }
             if (Separator(path[0])) {
                 return path[1] == '?' || Separator(path[1]);
