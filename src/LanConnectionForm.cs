@@ -23,8 +23,8 @@ sealed class LanConnectionForm : Form
     /// </summary>
     private readonly Action<NativeConnectionFeedback, long>? feedback;
     /// <summary>
-    /// Session id and hash of the request on screen; Begin clears them, and ShowNext uses them only
-    /// to decide whether to report the "confirming" step.
+    /// Session id and hash of the request on screen; Begin clears them, ShowNext uses them to decide
+    /// whether to report the "confirming" step, and Session matches the relay's session events.
     /// </summary>
     private string? feedbackSession;
     private string? feedbackHash;
@@ -157,7 +157,7 @@ sealed class LanConnectionForm : Form
             catch { Failed(); }
         };
         disable.Click += (_, _) => { try { connection.Disable(); ClearQr(); message.Text = "Phone connection is off. Your remembered phones and saved kitchen remain."; retry.Visible = true; } catch { Failed("The connection stopped, but its setting could not be saved. Your kitchen is kept."); } };
-        forget.Click += async (_, _) => { if (phones.SelectedItem is LanDevice device) try { await connection.RevokeAsync(device.DeviceId); } catch { Failed(); } };
+        forget.Click += async (_, _) => { if (phones.SelectedItem is LanDevice device) try { await connection.RevokeAsync(device.DeviceId); if (!IsDisposed) ReloadPhones(); } catch { Failed(); } };
         connection.Changed += Changed;
         ReloadPhones();
         // Once the deadline passes, pending requests, buttons and QR are cleared and the
@@ -260,7 +260,34 @@ sealed class LanConnectionForm : Form
     /// events that arrive after a new attempt or a controller change are ignored; without a window
     /// handle BeginInvoke cannot be used, so those events are dropped.
     /// </summary>
-    private void Changed(JsonElement data) { if (IsDisposed || !IsHandleCreated) return; long generation = connection.Generation; long requestGeneration = attemptGeneration; BeginInvoke(() => { if (IsDisposed || generation != connection.Generation || requestGeneration != attemptGeneration) return; switch (data.GetProperty("type").GetString()) { case "qr": DrawQr(data); break; case "phone-request": message.Text = $"{data.GetProperty("peerName").GetString()} wants to connect. Do not connect to people you do not know."; reject.Visible = true; requests.Enqueue(data.Clone()); ShowNext(); break; case "phone-connected": message.Text = $"Connected to {data.GetProperty("peerName").GetString()}. You can close this window."; ClearQr(); ReloadPhones(); retry.Visible = false; break; case "connection-setup-complete": message.Text = data.TryGetProperty("message", out var text) ? text.GetString()!.Replace("phone", "device") : "The first household device is ready."; ReloadPhones(); break; case "new-phone-request": message.Text = "Another phone wants to join this kitchen. Open the other CyreMex app and tap Join. Windows does not show a separate approval screen for it."; phrase.Visible = approve.Visible = reject.Visible = false; break; case "error": Failed(data.GetProperty("message").GetString()); break; } }); }
+    private void Changed(JsonElement data) { if (IsDisposed || !IsHandleCreated) return; long generation = connection.Generation; long requestGeneration = attemptGeneration; BeginInvoke(() => { if (IsDisposed || generation != connection.Generation || requestGeneration != attemptGeneration) return; switch (NativeConnectV2.Text(data, "event")) { case "qr": DrawQr(data); break; case "invitation": expiresAt = data.GetProperty("expiresAt").GetInt64(); break; case "connect-request": message.Text = $"{data.GetProperty("peerName").GetString()} wants to connect. Do not connect to people you do not know."; reject.Visible = true; requests.Enqueue(data.Clone()); ShowNext(); break; case "household-needed": case "membership-committed": case "request-cancelled": Session(data); break; case "error": Failed(data.GetProperty("message").GetString()); break; } }); }
+    /// <summary>
+    /// Session events count only for the session of the request last shown: a household-needed
+    /// binding reports syncing, a membership-committed receipt finishes the attempt, and a
+    /// request-cancelled for the request on screen withdraws it. Other sessions are ignored.
+    /// </summary>
+    private void Session(JsonElement data)
+    {
+        if (!NativeConnectionFeedback.MatchesSession(data, feedbackSession!, feedbackHash!)) return;
+        switch (NativeConnectV2.Text(data, "event"))
+        {
+            case "household-needed":
+                Feedback(NativeConnectionFeedback.Progress("syncing", "Sharing your kitchen with the other device…"));
+                message.Text = "Sharing your kitchen with the other device…";
+                break;
+            case "membership-committed":
+                finished = true; expiresAt = 0; ClearQr(); ReloadPhones(); retry.Visible = false;
+                message.Text = "The other device joined this kitchen. You can close this window.";
+                break;
+            case "request-cancelled":
+                if (current is not { } shown || NativeConnectV2.Text(shown, "requestId") != NativeConnectV2.Text(data, "requestId")) return;
+                Feedback(NativeConnectionFeedback.Cancelled());
+                current = null; phrase.Visible = approve.Visible = reject.Visible = false;
+                message.Text = "That connection was cancelled on the other device. Your saved kitchen is kept.";
+                ShowNext();
+                break;
+        }
+    }
     /// <summary>
     /// Draws each matrix cell as a 4×4 pixel square, black where the value is 1; a 25-cell matrix
     /// gives a 100×100 bitmap that the picture box zooms to 340 pixels. Sizes outside 21–185 are
