@@ -16,7 +16,12 @@ internal sealed record AppConfiguration(
     private static int isolatedPort = 3093;
 
     internal static int Port => isolatedPort;
-    internal static string BundledBuild => throw new NotImplementedException(); // PENDING
+    /// <summary>
+    /// The build the installed runtime carries now, read from its BUILD_ID on each call, so after
+    /// a content update's runtime swap it is the new build (unlike ContentUpdateStore.BundledBuild,
+    /// which stays the signed baseline's build).
+    /// </summary>
+    internal static string BundledBuild => Installed.ValidateRuntime();
 
     /// <summary>
     /// Accepts only ports 1024–65535 other than the default, and only once

@@ -26,7 +26,67 @@ internal sealed record ContentManifest(
     /// Produces 64 lowercase hex characters, the exact form that Hash accepts.
     /// </summary>
     internal static string Digest(ReadOnlySpan<byte> bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-    internal static ContentManifest Parse(byte[] envelope, RSA key) => throw new NotImplementedException(); // PENDING
+    /// <summary>
+    /// Reads an envelope of exactly payload and signature, both base64. The RSA PKCS#1 v1.5
+    /// SHA-256 signature over the decoded payload is verified before the payload is read; the
+    /// payload must then hold exactly the record's fields with this channel's constants. Every
+    /// failure, whatever its cause, surfaces as Invalid.
+    /// </summary>
+    internal static ContentManifest Parse(byte[] envelope, RSA key)
+    {
+        try
+        {
+            if (envelope.Length is < 1 or > MaximumEnvelope) throw Invalid();
+            using var outer = JsonDocument.Parse(envelope);
+            Exact(outer.RootElement, "payload", "signature");
+            var payload = Convert.FromBase64String(Text(outer.RootElement, "payload"));
+            if (!key.VerifyData(payload, Convert.FromBase64String(Text(outer.RootElement, "signature")), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw Invalid();
+            using var document = JsonDocument.Parse(payload);
+            var root = document.RootElement;
+            Exact(root, "schemaVersion", "product", "platform", "channel", "nativeVersion", "compatibilityId", "revision",
+                "buildId", "releaseVersion", "builtAt", "baseBuildId", "baseManifestSha256", "files");
+            var revision = root.GetProperty("revision").GetInt32();
+            var buildId = Text(root, "buildId");
+            var baseHash = root.GetProperty("baseManifestSha256").ValueKind == JsonValueKind.Null ? null : Text(root, "baseManifestSha256");
+            // The build id follows the rule ValidateRuntime applies to the BUILD_ID it is compared
+            // with, the release is a version such as 0.2.15-development, builtAt is UTC to the
+            // second, and only a revision 1 baseline has no base hash.
+            if (root.GetProperty("schemaVersion").GetInt32() != 1 || Text(root, "product") != "cyremex" ||
+                Text(root, "platform") != "windows-runtime" || Text(root, "channel") != "development" ||
+                Text(root, "nativeVersion") != AppConfiguration.NativeVersion || Text(root, "compatibilityId") != Compatibility ||
+                revision < 1 || buildId.Length is < 1 or > 240 || buildId.Trim() != buildId || buildId.Any(char.IsControl) ||
+                !Regex.IsMatch(Text(root, "releaseVersion"), "^[0-9]{1,9}\\.[0-9]{1,9}\\.[0-9]{1,9}(-[0-9A-Za-z.-]{1,64})?$", RegexOptions.CultureInvariant) ||
+                !DateTime.TryParseExact(Text(root, "builtAt"), "yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out _) ||
+                (revision == 1) != (baseHash is null) || (baseHash is not null && !Hash(baseHash))) throw Invalid();
+            var files = new List<ContentFile>();
+            // Each file path and every folder above it hold one spelling, compared without case; a
+            // repeated file, a file named like a folder or another spelling of a name is refused.
+            var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var item in root.GetProperty("files").EnumerateArray())
+            {
+                Exact(item, "path", "bytes", "sha256");
+                var file = new ContentFile(Text(item, "path"), item.GetProperty("bytes").GetInt64(), Text(item, "sha256"));
+                RequirePath(file.Path);
+                if (file.Bytes < 0 || !Hash(file.Sha256)) throw Invalid();
+                var parts = file.Path.Split('/');
+                for (var depth = 1; depth <= parts.Length; depth++)
+                {
+                    var name = string.Join("/", parts, 0, depth);
+                    var claim = depth < parts.Length ? name + "/" : name;
+                    if (names.TryGetValue(name, out var held) && (held != claim || depth == parts.Length)) throw Invalid();
+                    names[name] = claim;
+                }
+                files.Add(file);
+            }
+            // .next/BUILD_ID must hold exactly the UTF-8 build id: no newline, no byte order mark.
+            var identity = Encoding.UTF8.GetBytes(buildId);
+            if (files.SingleOrDefault(f => f.Path == ".next/BUILD_ID") is not { } buildFile ||
+                buildFile.Bytes != identity.Length || buildFile.Sha256 != Digest(identity)) throw Invalid();
+            return new(revision, buildId, Text(root, "releaseVersion"), Text(root, "baseBuildId"), baseHash, files, Digest(payload), envelope);
+        }
+        catch (Exception cause) { throw Invalid(cause); }
+    }
     internal static RSA PublicKey()
     {
         using var raw = typeof(ContentManifest).Assembly.GetManifestResourceStream("Caldevo.ContentUpdatePublicKey") ?? throw new InvalidOperationException("The content update verification key is missing.");

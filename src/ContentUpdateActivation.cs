@@ -3,9 +3,10 @@
  * identity in the attempt folder and relaunches its own executable as a helper. The helper waits
  * for that app to exit, takes the shared lifecycle mutex, verifies the signed manifests and file
  * inventories, and swaps runtime directories under a journal. It then relaunches the app in
- * completion mode and polls for a ready.json that names the new process and build, while the new
- * app's Attach retires the journal and prunes. After the helper takes ownership, any failure kills
- * the candidate, and Recover restores the rollback directory and previous manifest.
+ * completion mode and polls for a ready.json that the new app's Attach writes once its kitchen is
+ * visible and hydrated; the helper alone then retires the journal and prunes. After the helper
+ * takes ownership, any failure kills the candidate, and Recover restores the rollback directory
+ * and previous manifest.
  */
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -351,9 +352,11 @@ internal static class ContentUpdateActivation
 
     /// <summary>
     /// Runs in the app launched with the completion flag. Recover comes first, and any failure
-    /// there or in locating the attempt silently skips completion. A UI timer then checks on a
-    /// worker thread every 350 ms, for up to 70 seconds, whether the current manifest reports the
-    /// bundled build; the checking flag prevents overlapping ticks.
+    /// there or in locating the attempt silently skips completion. A UI timer then checks every
+    /// 350 ms, for up to 70 seconds, that the page reported the installed build and the kitchen
+    /// is visible and hydrated, and on a worker thread that the current manifest reports that
+    /// build; it then writes ready.json for the helper, which completes the update. The checking
+    /// flag prevents overlapping ticks.
     /// </summary>
     internal static void Attach(MainForm window, AppConfiguration configuration, string? completingId)
     {
@@ -368,13 +371,14 @@ internal static class ContentUpdateActivation
         {
             if (checking) return;
             checking = true;
-            var done = await Task.Run(() =>
+            var done = window.ContentBuildReady && await window.VisibleKitchenLoadedAsync() && await Task.Run(() =>
             {
                 using var key = ContentManifest.PublicKey(); var final = store.Current(store.Baseline(key), key);
                 if (final.BuildId != AppConfiguration.BundledBuild) return false;
-                if (File.Exists(Path.Combine(attempt, "result.json")) && File.Exists(store.Journal)) return false;
-                Complete(store, attempt);
-                ContentUpdateStore.Json(Path.Combine(attempt, "result.json"), new { passed = true, state = "visible", buildId = final.BuildId });
+                // The exact six keys the helper and retention read; this process is the candidate
+                // the helper started.
+                using var current = Process.GetCurrentProcess();
+                ContentUpdateStore.Json(Path.Combine(attempt, "ready.json"), new { processId = current.Id, startedTicks = current.StartTime.ToUniversalTime().Ticks, buildId = final.BuildId, nativeVersion = "0.2.15", visible = true, hydrated = true });
                 return true;
             });
             // On success the timer stops and the window is flagged and shows a dialog; past the

@@ -65,10 +65,11 @@ internal sealed class ContentUpdateStore
  /// <summary>
  /// Returns null when the feed's payload hash equals the active one. Otherwise it returns the feed
  /// manifest only after RequireTarget accepts it against the baseline and the active manifest.
+ /// Manifests are verified with the production key unless a test key is given.
  /// </summary>
- internal async Task<ContentManifest?> CheckAsync(HttpClient client,CancellationToken token,bool quiet=false)
+ internal async Task<ContentManifest?> CheckAsync(HttpClient client,CancellationToken token,bool quiet=false,RSA? testKey=null)
  {
-  using RSA key=ContentManifest.PublicKey();ContentManifest baseline=Baseline(key);ContentManifest current=Current(baseline,key);
+  using RSA? owned=testKey is null?ContentManifest.PublicKey():null;RSA key=testKey??owned!;ContentManifest baseline=Baseline(key);ContentManifest current=Current(baseline,key);
   ContentManifest target=ContentManifest.Parse(await ReadFeedAsync(client,token,quiet),key);
   if(target.PayloadSha256==current.PayloadSha256)return null;
   target.RequireTarget(baseline,current);return target;

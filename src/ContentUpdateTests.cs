@@ -248,7 +248,7 @@ internal static class ContentUpdateTests
             nativeChangeFiles["runtime_modules/new.js"] = Bytes("new-dependency");
             nativeChange = Manifest(Files(nativeChangeFiles, "0.2.0-ai-preview-20261017000202-22222222", 2, baseline.PayloadSha256));
             Rejects(() => nativeChange.RequireTarget(baseline, baseline), "Runtime dependency addition rejected");
-            Check(ContentUpdateStore.Blob(new string('a', 64)).AbsoluteUri == "https://content-updates.example/updates/content/v1/objects/" + new string('a', 64), "Hash-only fixed object endpoint");
+            Check(ContentUpdateStore.Blob(new string('a', 64)).AbsoluteUri == "https://content.example/updates/content/v1/objects/" + new string('a', 64), "Hash-only fixed object endpoint");
             using (var handler = NativeOnlineUpdates.Handler())
                 Check(!handler.AllowAutoRedirect && !handler.UseCookies && !handler.UseDefaultCredentials && handler.Credentials is null && !handler.UseProxy,
                     "No redirects cookies or credentials on content transport");

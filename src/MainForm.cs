@@ -186,8 +186,6 @@ internal sealed class MainForm : Form
     /// 1280×850 window dragged so that only a 60-pixel-wide strip remains on a monitor counts as
     /// off screen.
     /// </summary>
-    internal bool ContentUpdateCompleted { get; set; } // PENDING
-    internal void ShowDialog(string title, string text) => throw new NotImplementedException(); // PENDING
     internal bool KitchenOnScreen => Screen.AllScreens.Any(screen =>
     {
         var visible = Rectangle.Intersect(screen.WorkingArea, Bounds);
@@ -207,6 +205,14 @@ internal sealed class MainForm : Form
     /// now.
     /// </summary>
     internal bool ContentBuildReady => contentReadyBuild == configuration.ValidateRuntime();
+    /// <summary>
+    /// Set by ContentUpdateActivation.Attach once this window reported the updated kitchen ready.
+    /// </summary>
+    internal bool ContentUpdateCompleted { get; set; }
+    /// <summary>
+    /// The completion notice: a message box owned by this window, skipped once it has closed.
+    /// </summary>
+    internal void ShowDialog(string title, string text) { if (!closed) MessageBox.Show(this, text, title); }
 
     /// <summary>
     /// Builds the controls and wires the handlers; the real startup waits for Shown. With
