@@ -14,7 +14,8 @@
  *                                    404 while it holds none; /api/ai-updates/download/<platform>
  *                                    streams that release's file
  *   POST /api/household-sync         the household join the LAN relay forwards, authorised by
- *                                    "Authorization: Bearer <CYREMEX_NATIVE_PAIR_BRIDGE_SECRET>"
+ *                                    "Authorization: Bearer <CYREMEX_NATIVE_PAIR_BRIDGE_SECRET>";
+ *                                    answers with the join's receipt
  * It listens on 127.0.0.1:$PORT (default 3093) only. Drafts go to
  * CALDEVO_IMPORT_DRAFT_STORAGE_DIRECTORY when set, otherwise they are kept in memory.
  */
@@ -105,10 +106,14 @@ async function householdSync(request, response) {
   const expected = Buffer.from(`Bearer ${bridgeSecret}`);
   if (!bridgeSecret || given.length !== expected.length || !crypto.timingSafeEqual(given, expected))
     return send(response, 401, { ok: false, error: 'Not authorised.' });
-  const household = await readObject(request, 64 * 1024);
-  if (!household || ('householdId' in household && !householdId.test(String(household.householdId))))
-    return send(response, 400, { ok: false, error: 'The household is invalid.' });
-  send(response, 200, { ok: true, household });
+  const join = await readObject(request, 64 * 1024);
+  if (!join || join.type !== 'native-join' || !householdId.test(String(join.householdId)) ||
+      !['sessionId', 'sessionHash', 'deviceId'].every(key => typeof join[key] === 'string' && join[key]))
+    return send(response, 400, { ok: false, error: 'The household join is invalid.' });
+  // The receipt names the session, device and household that joined, as the relay checks it.
+  const { sessionId, sessionHash, deviceId } = join;
+  send(response, 200, { ok: true, receipt: { sessionId, sessionHash, deviceId, householdId: join.householdId },
+    householdName: join.householdName });
 }
 
 function page() {
