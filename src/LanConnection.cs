@@ -473,11 +473,11 @@ internal sealed class LanConnection : IDisposable
         lock (sync)
         {
             if (!ReferenceEquals(relay, child)) return;
-            if (name == "invitation" && (inviting is { Task.IsCompleted: false } ||
+            if (name == "invitation" && (inviting is { Task.IsCompleted: false } && !data.TryGetProperty("startRequested", out _) ||
                 invitation is { } held && NativeConnectV2.Text(held, "sessionId") == NativeConnectV2.Text(data, "sessionId")))
             {
                 invitation = data.Clone();
-                inviting.TrySetResult(true);
+                inviting?.TrySetResult(true);
             }
             if (name == "error") inviting?.TrySetResult(false);
         }
