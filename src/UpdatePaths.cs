@@ -15,22 +15,18 @@ internal static class UpdatePaths
     internal const string AttemptMarkerText = "CyreMex update attempt v1";
 
     /// <summary>
-    /// Walks from the full path up to its root and throws when any existing part is a reparse
-    /// point (junction or symbolic link); parts that do not exist yet are skipped.
+    /// ContentUpdateStore.Safe's walk from the full path up to its root (any existing reparse
+    /// point throws; parts that do not exist yet are skipped), with the installer update's message.
     /// </summary>
     internal static void RequireRealAncestors(string path)
     {
-        string? current = Path.GetFullPath(path);
-        while (current is not null)
+        try
         {
-            try
-            {
-                if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
-                    throw new InvalidOperationException("A redirected update folder was refused. Your installed app and kitchen are kept.");
-            }
-            catch (FileNotFoundException) { }
-            catch (DirectoryNotFoundException) { }
-            current = Directory.GetParent(current)?.FullName;
+            ContentUpdateStore.Safe(path);
+        }
+        catch (InvalidOperationException)
+        {
+            throw new InvalidOperationException("A redirected update folder was refused. Your installed app and kitchen are kept.");
         }
     }
 
