@@ -12,6 +12,10 @@ namespace CyreMex.Windows;
 
 internal static partial class PortableTests {
     private static async Task UpdateChecks(string folder) {
+        // The install helper compares the installed exe's version resource with the package's version.
+        var running = System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(Program).Assembly.Location);
+        Check(running.FileVersion == AppConfiguration.NativeVersion + ".0" && running.ProductName == AppConfiguration.ProductName,
+            "the built exe carries the native version and product name the install helper reads");
         const string build = "0.2.0-ai-preview-20261017000202-22222222";
         const string earlier = "0.2.0-ai-preview-20261017000101-11111111";
         static string Manifest(string version = "0.2.16", string id = build, string file = "CyreMex-Setup-0.2.16.exe",
