@@ -19,7 +19,6 @@ internal sealed class NativeProgramCleanup
     /// installer download after 30.
     /// </summary>
     private static readonly TimeSpan Quiet = TimeSpan.FromHours(1);
-    private const string AttemptMarker = ".cyremex-update-attempt";
     private volatile string code = "";
 
     /// <summary>The notice for the cleanup's current state, or null when there is nothing to say.</summary>
@@ -134,7 +133,7 @@ internal sealed class NativeProgramCleanup
     private static void Remove(string folder)
     {
         UpdatePaths.RequireRealAncestors(folder);
-        var markers = new[] { Path.Combine(folder, AttemptMarker), Path.Combine(folder, NativeSelectedRelease.Marker) };
+        var markers = new[] { Path.Combine(folder, UpdatePaths.AttemptMarker), Path.Combine(folder, NativeSelectedRelease.Marker) };
         foreach (var file in Directory.GetFiles(folder).OrderBy(markers.Contains))
             File.Delete(file);
         Directory.Delete(folder);

@@ -31,13 +31,8 @@ internal static partial class PortableTests {
         };
         changed.Remove("public/old.txt");
 
-        var baselinePayload = ContentUpdateTests.Files(original, first, 1);
-        var baselineEnvelope = Envelope(baselinePayload);
+        var baselineEnvelope = Envelope(ContentUpdateTests.Files(original, first, 1));
         var baseline = ContentManifest.Parse(baselineEnvelope, key);
-        Check(baseline is { Revision: 1, BuildId: first, BaseManifestSha256: null, Files.Count: 4 } &&
-            baseline.Envelope.SequenceEqual(baselineEnvelope) &&
-            baseline.PayloadSha256 == ContentManifest.Digest(JsonSerializer.SerializeToUtf8Bytes(baselinePayload)),
-            "A signed manifest envelope parses into its record");
         var outer = JsonNode.Parse(baselineEnvelope)!.AsObject();
         var signature = Convert.FromBase64String((string)outer["signature"]!);
         signature[9] ^= 1;

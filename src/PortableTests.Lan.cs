@@ -15,6 +15,7 @@ internal static partial class PortableTests {
             fields[name] = changed;
             return fields;
         }
+        Check(!Throws<Exception>(() => NativeConnectV2Tests.Run()), "NativeConnectV2Tests: the connect rules, records, script and launch address");
         bool[] ready = [true, true, true, false, false, false, false];
         Check(NativeInvitationPolicy.Ready(ready[0], ready[1], ready[2], ready[3], ready[4], ready[5], ready[6]) &&
             Enumerable.Range(0, 7).All(i => {

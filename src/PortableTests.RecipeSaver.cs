@@ -1,5 +1,5 @@
 /*
- * Portable checks of the Recipe Saver host: the capability reply, the once-only import through
+ * Portable checks of the Recipe Saver host: the framed capability exchange, the once-only import through
  * the journal, the Lite installation probe's rules and the extension origin.
  */
 using System.Text.Json;
@@ -10,13 +10,24 @@ namespace CyreMex.Windows;
 internal static partial class PortableTests {
     private static async Task RecipeSaverChecks(string folder) {
         var token = CancellationToken.None;
-        var capabilities = JsonSerializer.SerializeToElement(await RecipeSaverProtocol.DispatchAsync(
-            JsonSerializer.SerializeToElement(new { type = "capabilities", protocol = 1 }),
-            (_, _) => throw new InvalidOperationException(), token, () => "absent"));
-        Check(capabilities.GetProperty("ok").GetBoolean() && capabilities.GetProperty("edition").GetString() == "ai" &&
+        // The browser's frame: a 4-byte little-endian length, then the UTF-8 JSON.
+        static byte[] Frame(int length, byte[] data) => [(byte)length, (byte)(length >> 8), (byte)(length >> 16), (byte)(length >> 24), .. data];
+        var probe = JsonSerializer.SerializeToUtf8Bytes(new { type = "capabilities", protocol = 1 });
+        using var reply = new MemoryStream();
+        using (var input = new MemoryStream(Frame(probe.Length, probe))) {
+            await RecipeSaverProtocol.WriteAsync(reply, await RecipeSaverProtocol.DispatchAsync(
+                await RecipeSaverProtocol.ReadAsync(input, RecipeSaverProtocol.MaxInput, token),
+                (_, _) => throw new InvalidOperationException(), token, () => "absent"), RecipeSaverProtocol.MaxOutput, token);
+        }
+        var answer = reply.ToArray();
+        var capabilities = JsonDocument.Parse(answer.AsMemory(4)).RootElement;
+        Check(answer.Take(4).SequenceEqual(Frame(answer.Length - 4, [])) &&
+            capabilities.GetProperty("ok").GetBoolean() && capabilities.GetProperty("edition").GetString() == "ai" &&
             capabilities.GetProperty("installations").GetProperty("lite").GetString() == "absent" &&
-            capabilities.GetProperty("installations").GetProperty("ai").GetString() == "present",
-            "a capability probe answers with the edition and installations without importing");
+            capabilities.GetProperty("installations").GetProperty("ai").GetString() == "present" &&
+            Throws<InvalidDataException>(() => RecipeSaverProtocol.ReadAsync(new MemoryStream(Frame(RecipeSaverProtocol.MaxInput + 1, probe)),
+                RecipeSaverProtocol.MaxInput, token).GetAwaiter().GetResult()),
+            "a framed capability probe gets a framed answer without importing; a frame over the maximum is refused");
 
         var journal = new RecipeSaverJournal(folder);
         var request = RecipeSaverProtocol.Parse(RecipeSaverNativeTests.CapturePayload(Guid.NewGuid().ToString()));

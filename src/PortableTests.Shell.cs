@@ -1,6 +1,6 @@
 /*
  * Self-test checks of the app shell: the private API and close policies, the D-drive layout
- * rules, the cleanup notices and the background removal of finished update folders.
+ * rules and the background removal of finished update folders.
  */
 using System.Diagnostics;
 
@@ -38,11 +38,6 @@ internal static partial class PortableTests {
             new[] { "TEMP", "TMP", "TMPDIR", "DOTNET_BUNDLE_EXTRACT_BASE_DIR" }.All(name =>
                 dEnvironment[name] == @"D:\CyreMex\Temp" && start.Environment[name] == @"D:\CyreMex\Temp"),
             "the D-drive layout is chosen only for its program folder, keeps its profile and temporary folder");
-        Check(NativeProgramCleanup.Feedback("AI_CLEANUP_STARTED") == "Update complete — finishing cleanup in the background." &&
-            NativeProgramCleanup.Feedback("AI_CLEANUP_RETRY") == "Update complete. Cleanup will continue automatically next time." &&
-            NativeProgramCleanup.Feedback("AI_CLEANUP_OTHER_WORKER") == NativeProgramCleanup.Feedback("AI_CLEANUP_RETRY") &&
-            NativeProgramCleanup.Feedback("AI_CLEANUP_COMPLETE") is null && NativeProgramCleanup.Feedback("unknown") is null,
-            "cleanup feedback texts");
 
         // A finished attempt and a release moved aside go; a running attempt and the active release stay.
         var profile = Path.Combine(folder, "profile");

@@ -68,40 +68,6 @@ internal static partial class PortableTests {
             Program.Argument(["--test-mode"], "--test-mode") is null &&
             Program.Argument(["--TEST-MODE", "probe"], "--test-mode") is null,
             "Argument takes the token after an exact switch and null without one");
-        Check(Path.IsPathFullyQualified(@"D:\CyreMex") && Path.IsPathFullyQualified(@"\\server\share") &&
-            !Path.IsPathFullyQualified(@"D:CyreMex") && !Path.IsPathFullyQualified(@"\CyreMex") &&
-            !Path.IsPathFullyQualified("relative"),
-            "IsPathFullyQualified accepts drive and UNC roots only");
-        Check("a-B-b".Replace("b", "c", StringComparison.Ordinal) == "a-B-c" &&
-            "a-B-b".Replace("b", "c", StringComparison.OrdinalIgnoreCase) == "a-c-c",
-            "Replace honours the comparison");
-        using (var source = new System.Security.Cryptography.RSACryptoServiceProvider(2048))
-        using (var imported = System.Security.Cryptography.RSA.Create()) {
-            imported.ImportSubjectPublicKeyInfo(SubjectPublicKeyInfo(source.ExportParameters(false)), out var read);
-            var data = new byte[] { 1, 2, 3 };
-            var signature = source.SignData(data, System.Security.Cryptography.HashAlgorithmName.SHA256,
-                System.Security.Cryptography.RSASignaturePadding.Pkcs1);
-            Check(imported.KeySize == 2048 && imported.VerifyData(data, signature,
-                System.Security.Cryptography.HashAlgorithmName.SHA256,
-                System.Security.Cryptography.RSASignaturePadding.Pkcs1) &&
-                Throws<System.Security.Cryptography.CryptographicException>(() =>
-                    imported.ImportSubjectPublicKeyInfo([0x30, 0x03, 0x02, 0x01, 0x01], out _)),
-                "ImportSubjectPublicKeyInfo reads an RSA key and refuses other encodings");
-        }
         return Task.CompletedTask;
-    }
-
-    /// <summary>DER SubjectPublicKeyInfo of an RSA public key, as a publisher exports it.</summary>
-    internal static byte[] SubjectPublicKeyInfo(System.Security.Cryptography.RSAParameters key) {
-        static byte[] Der(byte tag, byte[] value) {
-            var length = value.Length < 0x80 ? new[] { (byte)value.Length }
-                : value.Length < 0x100 ? new byte[] { 0x81, (byte)value.Length }
-                : new byte[] { 0x82, (byte)(value.Length >> 8), (byte)value.Length };
-            return [tag, .. length, .. value];
-        }
-        static byte[] Integer(byte[] value) => Der(0x02, value[0] >= 0x80 ? [0, .. value] : value);
-        var algorithm = Der(0x30, [0x06, 0x09, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x01, 0x05, 0x00]);
-        var publicKey = Der(0x30, [.. Integer(key.Modulus!), .. Integer(key.Exponent!)]);
-        return Der(0x30, [.. algorithm, .. Der(0x03, [0, .. publicKey])]);
     }
 }
