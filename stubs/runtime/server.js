@@ -6,7 +6,11 @@
  *   GET  /framework[/]?...           the launch page: a hydrated main.fr-page with Home, Pantry and
  *                                    Recipes screens; posts content-ready:<buildId> to the window,
  *                                    shows ?importRecipeId=<id> and handles the window's
- *                                    caldevo-recipe-saver-import message in place
+ *                                    caldevo-recipe-saver-import message in place; through the
+ *                                    window's CyreMexConnection and CyreMexUpdates it sends the
+ *                                    phone descriptor, "Connect a phone", the household for a
+ *                                    join, the update status request, "Check for updates" and
+ *                                    "Install update", and shows the answers
  *   POST /api/import/recipe-source   same-origin only: stores a Recipe Saver capture as a draft and
  *                                    answers {"ok":true,"recipeId","frameworkEditUrl"}
  *   GET  /api/import/recipe-source?id=<id>   the stored draft, for the page's review
@@ -133,7 +137,9 @@ nav button[aria-pressed=true]{background:#1e6e45;color:#fff}
 <body><main class="fr-page" data-caldevo-hydrated="false">
 <nav><button data-screen="home">Home</button><button data-screen="pantry">Pantry</button><button data-screen="recipes">Recipes</button></nav>
 <div class="fr-mobile-surface">
-<section class="fr-screen fr-dashboard-screen" data-name="home"><h1>Home</h1><p>Stand-in kitchen runtime, build <span id="build"></span>.</p></section>
+<section class="fr-screen fr-dashboard-screen" data-name="home"><h1>Home</h1><p>Stand-in kitchen runtime, build <span id="build"></span>.</p>
+<p><button id="connect">Connect a phone</button> <span id="connection"></span></p>
+<p><button id="check">Check for updates</button> <button id="install">Install update</button> <span id="updates"></span></p></section>
 <section class="fr-screen" data-name="pantry" hidden><h1>Pantry</h1><p>Nothing stored in this stand-in.</p></section>
 <section class="fr-screen" data-name="recipes" hidden><h1>Recipes</h1><div id="review"></div></section>
 </div></main>
@@ -163,16 +169,40 @@ async function review(id) {
   article.append(title, source);
   holder.append(article);
 }
+// This browser's device and household ids, made once and kept.
+function kept(name) {
+  let value = localStorage.getItem(name);
+  if (!/^[A-Za-z0-9_-]{1,128}$/.test(value || '')) localStorage.setItem(name, value = crypto.randomUUID());
+  return value;
+}
+const device = { deviceName: 'Kitchen PC', browserDeviceId: kept('cyremex-browser-device-id'), householdId: kept('cyremex-household-id') };
+const connection = (value) => window.CyreMexConnection?.postMessage(JSON.stringify({ v: 2, ...value }));
 for (const button of document.querySelectorAll('nav button')) button.addEventListener('click', () => show(button.dataset.screen));
+document.getElementById('connect').addEventListener('click', () => connection({ type: 'connect', ...device }));
+document.getElementById('check').addEventListener('click', () => window.CyreMexUpdates?.postMessage('check-updates'));
+document.getElementById('install').addEventListener('click', () => window.CyreMexUpdates?.postMessage('install-update'));
 show('home');
 window.chrome?.webview?.addEventListener('message', (event) => {
   if (event.data?.type === 'caldevo-recipe-saver-import') review(event.data.importRecipeId);
+});
+addEventListener('cyremex-connect', (event) => {
+  const detail = event.detail || {};
+  if (detail.type === 'household-needed')
+    connection({ type: 'provide-household', binding: detail.binding, householdId: device.householdId, householdName: 'Kitchen' });
+  else if (detail.type === 'membership-committed') document.getElementById('connection').textContent = 'Phone connected.';
+  else if (detail.type === 'failed') document.getElementById('connection').textContent = detail.message;
+});
+addEventListener('cyremex-update-status', (event) => {
+  const { state, currentVersion, availableVersion } = event.detail || {};
+  document.getElementById('updates').textContent = 'Updates: ' + state + ', version ' + currentVersion + (availableVersion ? ', ' + availableVersion + ' available' : '');
 });
 addEventListener('load', () => {
   document.querySelector('main.fr-page').setAttribute('data-caldevo-hydrated', 'true');
   const imported = new URLSearchParams(location.search).get('importRecipeId');
   if (imported) review(imported);
   window.chrome?.webview?.postMessage('content-ready:' + buildId);
+  connection({ type: 'descriptor', ...device });
+  window.CyreMexUpdates?.postMessage('get-update-status');
 });
 </script></body></html>`;
 }
