@@ -65,10 +65,13 @@ internal static class DDriveInstallation
         var launcher = Environment.ProcessPath;
         if (launcher is null || !Path.GetFullPath(launcher).Equals(ProgramDirectory + @"\CyreMex.exe", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Only CyreMex in " + ProgramDirectory + " can change this setting.");
-        for (string? path = Path.GetFullPath(launcher); path is not null; path = Path.GetDirectoryName(path))
+        try
         {
-            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
-                throw new InvalidOperationException("CyreMex's program folder on drive D is redirected.");
+            ContentUpdateStore.Safe(launcher);
+        }
+        catch (InvalidOperationException)
+        {
+            throw new InvalidOperationException("CyreMex's program folder on drive D is redirected.");
         }
     }
 
