@@ -378,7 +378,7 @@ internal static class ContentUpdateActivation
                 // The exact six keys the helper and retention read; this process is the candidate
                 // the helper started.
                 using var current = Process.GetCurrentProcess();
-                ContentUpdateStore.Json(Path.Combine(attempt, "ready.json"), new { processId = current.Id, startedTicks = current.StartTime.ToUniversalTime().Ticks, buildId = final.BuildId, nativeVersion = "0.2.15", visible = true, hydrated = true });
+                ContentUpdateStore.Json(Path.Combine(attempt, "ready.json"), new { processId = current.Id, startedTicks = current.StartTime.ToUniversalTime().Ticks, buildId = final.BuildId, nativeVersion = AppConfiguration.NativeVersion, visible = true, hydrated = true });
                 return true;
             });
             // On success the timer stops and the window is flagged and shows a dialog; past the
