@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CyreMex.Windows;
 
@@ -42,9 +43,9 @@ internal static class LanFirewall {
     // Key the rule twice on install: the Name (identity) and Group (value) both carry a
     // fingerprint of the exact program path.
     internal static string RuleScript(string nodePath) {
-        // Doubling single quotes keeps the path inside the PowerShell single-quoted literal
-        // assigned to $program.
-        string escaped = nodePath.Replace("'", "''");
+        // Doubling every quote that PowerShell ends a single-quoted literal at (the ASCII one and
+        // the typographic U+2018 to U+201B) keeps the path inside the literal assigned to $program.
+        string escaped = Regex.Replace(nodePath, "['\u2018-\u201B]", "$0$0");
         // Takes the first 20 hex characters (80 bits) of SHA-256 over the upper-cased full path.
         // The same path in another letter case gives the same rule name, and a different install
         // path gives a different one.

@@ -26,6 +26,9 @@ internal static partial class PortableTests {
             NativeInvitationPolicy.MayAskFirewall(true, false) && !NativeInvitationPolicy.MayAskFirewall(true, true) &&
             !NativeInvitationPolicy.MayAskFirewall(false, false),
             "Ready needs a visible healthy trusted idle page; the firewall is asked once, while active");
+        Check(LanFirewall.RuleScript(@"C:\Users\O’Brien's\AppData\Local\Programs\CyreMex\runtime-tools\node.exe")
+            .Contains(@"$program='C:\Users\O’’Brien''s\AppData\Local\Programs\CyreMex\runtime-tools\node.exe'; ", StringComparison.Ordinal),
+            "the firewall script keeps an install path with typographic and plain quotes inside its literal");
 
         var peer = new LanDescriptor("Kitchen PC", "windows-browser");
         string session = Guid.NewGuid().ToString(), hash = new string('d', 64), requestId = Guid.NewGuid().ToString();
