@@ -143,6 +143,7 @@ sealed class LanConnectionForm : Form
             // Switching to the QR cancels the automatic invitation and discards pending requests
             // first; the image itself is drawn when a "qr" change arrives.
             if (busy) return;
+            busy = true;
             try
             {
                 await connection.CancelInvitationAsync();
@@ -155,6 +156,7 @@ sealed class LanConnectionForm : Form
                 message.Text = "Use this QR only if your other CyreMex app cannot find Windows automatically. Scan it on that phone.";
             }
             catch { Failed(); }
+            finally { busy = false; }
         };
         disable.Click += (_, _) => { try { connection.Disable(); ClearQr(); message.Text = "Phone connection is off. Your remembered phones and saved kitchen remain."; retry.Visible = true; } catch { Failed("The connection stopped, but its setting could not be saved. Your kitchen is kept."); } };
         forget.Click += async (_, _) => { if (phones.SelectedItem is LanDevice device) try { await connection.RevokeAsync(device.DeviceId); if (!IsDisposed) ReloadPhones(); } catch { Failed(); } };
