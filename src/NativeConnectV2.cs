@@ -15,11 +15,11 @@ internal static class NativeConnectV2{
  /// <summary>
  /// Accepts one to 128 ASCII letters, digits, underscores or hyphens.
  /// </summary>
- internal static bool Id(string?value)=>value!=null&&Regex.IsMatch(value,"^[A-Za-z0-9_-]{1,128}$");
+ internal static bool Id(string?value)=>value!=null&&Regex.IsMatch(value,"^[A-Za-z0-9_-]{1,128}\\z");
  /// <summary>
  /// Accepts 64 lowercase hex digits, so uppercase hex fails.
  /// </summary>
- internal static bool Hash(string?value)=>value!=null&&Regex.IsMatch(value,"^[a-f0-9]{64}$");
+ internal static bool Hash(string?value)=>value!=null&&Regex.IsMatch(value,"^[a-f0-9]{64}\\z");
  /// <summary>
  /// Comparing the value with the re-formatted GUID accepts only the lowercase hyphenated spelling,
  /// so an uppercase GUID parses but still fails.
@@ -45,7 +45,7 @@ internal static class NativeConnectV2{
  /// now and no more than 30 minutes ahead. The element is cloned because the document is disposed
  /// on return.
  /// </summary>
- internal static bool TryPacket(string json,out JsonElement packet){packet=default;try{if(Encoding.UTF8.GetByteCount(json)>2048)return false;using var doc=JsonDocument.Parse(json,new JsonDocumentOptions{MaxDepth=6});var p=doc.RootElement;if(!p.TryGetProperty("v",out var v)||v.ValueKind!=JsonValueKind.Number||v.GetInt32()!=2)return false;var type=Text(p,"type");if(type=="connect"||type=="descriptor"){if(!Exact(p,["v","type","deviceName","browserDeviceId"],"householdId")||!Name(Text(p,"deviceName"))||!Id(Text(p,"browserDeviceId"))||(p.TryGetProperty("householdId",out _)&&!Id(Text(p,"householdId"))))return false;}else if(type=="provide-household"){if(!Exact(p,["v","type","binding","householdId","householdName"],"pairingCode","expiresAt")||!Binding(p.GetProperty("binding"))||!Id(Text(p,"householdId"))||!Name(Text(p,"householdName")))return false;var code=p.TryGetProperty("pairingCode",out _);var expires=p.TryGetProperty("expiresAt",out _);if(code!=expires||(code&&(!Regex.IsMatch(Text(p,"pairingCode")??"","^[A-Z0-9]{6}$")||!DateTimeOffset.TryParse(Text(p,"expiresAt"),out var at)||at<=DateTimeOffset.UtcNow||at>DateTimeOffset.UtcNow.AddMinutes(30))))return false;}else return false;packet=p.Clone();return true;}catch{return false;}}
+ internal static bool TryPacket(string json,out JsonElement packet){packet=default;try{if(Encoding.UTF8.GetByteCount(json)>2048)return false;using var doc=JsonDocument.Parse(json,new JsonDocumentOptions{MaxDepth=6});var p=doc.RootElement;if(!p.TryGetProperty("v",out var v)||v.ValueKind!=JsonValueKind.Number||v.GetInt32()!=2)return false;var type=Text(p,"type");if(type=="connect"||type=="descriptor"){if(!Exact(p,["v","type","deviceName","browserDeviceId"],"householdId")||!Name(Text(p,"deviceName"))||!Id(Text(p,"browserDeviceId"))||(p.TryGetProperty("householdId",out _)&&!Id(Text(p,"householdId"))))return false;}else if(type=="provide-household"){if(!Exact(p,["v","type","binding","householdId","householdName"],"pairingCode","expiresAt")||!Binding(p.GetProperty("binding"))||!Id(Text(p,"householdId"))||!Name(Text(p,"householdName")))return false;var code=p.TryGetProperty("pairingCode",out _);var expires=p.TryGetProperty("expiresAt",out _);if(code!=expires||(code&&(!Regex.IsMatch(Text(p,"pairingCode")??"","^[A-Z0-9]{6}\\z")||!DateTimeOffset.TryParse(Text(p,"expiresAt"),out var at)||at<=DateTimeOffset.UtcNow||at>DateTimeOffset.UtcNow.AddMinutes(30))))return false;}else return false;packet=p.Clone();return true;}catch{return false;}}
  internal static LanDescriptor Descriptor(JsonElement value)=>new(Text(value,"deviceName"),Text(value,"browserDeviceId"),Text(value,"householdId"));
  /// <summary>
  /// A record without ConnectVersion is legacy and must have every version 2 field null. A version 2
