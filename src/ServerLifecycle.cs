@@ -217,7 +217,11 @@ static class LoopbackOwner
         IntPtr table = Marshal.AllocHGlobal(size);
         try
         {
-            uint status = WindowsNative.GetExtendedTcpTable(table, ref size, false, 2, TcpTableOwnerPidListener, 0);
+            uint status;
+            // A listener added since the size query makes the call report the larger size; the
+            // buffer grows to it and the table is read again.
+            while ((status = WindowsNative.GetExtendedTcpTable(table, ref size, false, 2, TcpTableOwnerPidListener, 0)) == 122)
+                table = Marshal.ReAllocHGlobal(table, (IntPtr)size);
             if (status != 0) throw new Win32Exception((int)status);
             // The table starts with a 4-byte row count, followed by 24-byte rows. Row 2 starts at
             // 4 + 2*24 = 52, with the address at +4, the port at +8 and the process id at +20.
