@@ -295,13 +295,15 @@ static class SingleInstanceActivationTests
             using var startup = new System.Windows.Forms.Timer { Interval = 800 };
             // Fires when Receive accepts the message. The report records whether the restored form
             // is visible, not minimized and intersecting a screen, and then the form closes.
+            bool passed = false;
             form.SecondaryLaunchActivated += () =>
             {
                 bool inside = Screen.AllScreens.Any(screen =>
                     screen.WorkingArea.IntersectsWith(form.Bounds));
+                passed = form.Visible && form.WindowState != FormWindowState.Minimized && inside;
                 File.WriteAllText(report, JsonSerializer.Serialize(new
                 {
-                    passed = form.Visible && form.WindowState != FormWindowState.Minimized && inside,
+                    passed,
                     visible = form.Visible, minimized = form.WindowState == FormWindowState.Minimized,
                     onScreen = inside, runtimeStarted = false, productionMutexTouched = false, processId = Environment.ProcessId
                 }));
@@ -338,10 +340,10 @@ static class SingleInstanceActivationTests
                 timeout.Start();
             };
             // If no activation arrives within 12 s, the form closes without writing a report, and
-            // Run returns 10.
+            // Run returns 10, as it does for a report that records a failure.
             timeout.Tick += (_, _) => { timeout.Stop(); form.Close(); };
             Application.Run(form);
-            return File.Exists(report) ? 0 : 10;
+            return File.Exists(report) && passed ? 0 : 10;
         }
         catch
         {
