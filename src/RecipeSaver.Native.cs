@@ -443,11 +443,18 @@ internal static class RecipeSaverPipe
     /// Embeds the user's SID and the login session id, so different users and sessions get distinct
     /// pipe names. The name is recomputed on every access.
     /// </summary>
-    internal static string Name =>
-        "CyreMex.RecipeSaver.v1."
-        + WindowsIdentity.GetCurrent().User!.Value
-        + "."
-        + Process.GetCurrentProcess().SessionId;
+    internal static string Name
+    {
+        get
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            using var process = Process.GetCurrentProcess();
+            return "CyreMex.RecipeSaver.v1."
+                + identity.User!.Value
+                + "."
+                + process.SessionId;
+        }
+    }
 
     /// <summary>
     /// .NET Framework's form of PipeOptions.CurrentUserOnly for a pipe server: only the current
@@ -456,8 +463,9 @@ internal static class RecipeSaverPipe
     internal static PipeSecurity CurrentUserOnly()
     {
         var security = new PipeSecurity();
+        using var identity = WindowsIdentity.GetCurrent();
         security.AddAccessRule(new PipeAccessRule(
-            WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
+            identity.User!, PipeAccessRights.FullControl, AccessControlType.Allow));
         return security;
     }
 
