@@ -168,6 +168,7 @@ internal static class ContentUpdateTests
                         return badNativeFile;
                     }, CancellationToken.None);
                 nativeHandoff = true;
+                throw new InvalidOperationException("Accepted invalid native installer");
             }
             catch (InvalidOperationException)
             {
@@ -182,6 +183,7 @@ internal static class ContentUpdateTests
                         (_, _) => { cancelAfterNative.Cancel(); return Task.FromResult("synthetic ready result"); },
                         cancelAfterNative.Token);
                     nativeHandoff = true;
+                    throw new InvalidOperationException("Cancellation after preparation returned a native handoff");
                 }
                 catch (OperationCanceledException)
                 {
