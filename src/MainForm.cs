@@ -436,22 +436,8 @@ internal sealed class MainForm : Form
             // characters that are either connect-phone or version-2 JSON of type connect,
             // descriptor or provide-household; anything else is dropped in the page.
             await core.AddScriptToExecuteOnDocumentCreatedAsync(NativeNormalReopenTests.ScopeVerified
-                ? """
-(() => {
-  if (window.top !== window || location.origin !== 'http://127.0.0.1:3093') return;
-  Object.defineProperty(window, 'CyreMexConnectionMode', {value:'windows', writable:false, configurable:false});
-  Object.defineProperty(window, 'CyreMexConnectVersion', {value:2, writable:false, configurable:false});
-  Object.defineProperty(window, 'CyreMexConnection', {value:Object.freeze({postMessage(command){if(typeof command!=='string' || command.length>2048)return;if(command==='connect-phone'){chrome.webview.postMessage(command);return;}try{const value=JSON.parse(command);if(value?.v===2 && ['connect','descriptor','provide-household'].includes(value.type))chrome.webview.postMessage(command);}catch{}}}), writable:false, configurable:false});
-})();
-""".Replace("http://127.0.0.1:3093", AppConfiguration.AppOrigin.GetLeftPart(UriPartial.Authority))
-                : """
-(() => {
-  if (window.top !== window || location.origin !== 'http://127.0.0.1:3093') return;
-  Object.defineProperty(window, 'CyreMexConnectionMode', {value:'windows', writable:false, configurable:false});
-  Object.defineProperty(window, 'CyreMexConnectVersion', {value:2, writable:false, configurable:false});
-  Object.defineProperty(window, 'CyreMexConnection', {value:Object.freeze({postMessage(command){if(typeof command!=='string' || command.length>2048)return;if(command==='connect-phone'){chrome.webview.postMessage(command);return;}try{const value=JSON.parse(command);if(value?.v===2 && ['connect','descriptor','provide-household'].includes(value.type))chrome.webview.postMessage(command);}catch{}}}), writable:false, configurable:false});
-})();
-""");
+                ? NativeConnectionPolicy.Script.Replace("http://127.0.0.1:3093", AppConfiguration.AppOrigin.GetLeftPart(UriPartial.Authority))
+                : NativeConnectionPolicy.Script);
             // Registered before the first navigation, so every document gets the update bridge.
             await core.AddScriptToExecuteOnDocumentCreatedAsync(NativeUpdateBridge.Script);
             // Wraps getUserMedia, getDisplayMedia and speech recognition so they wait for the
@@ -506,7 +492,7 @@ internal sealed class MainForm : Form
             core.Settings.AreDefaultScriptDialogsEnabled = true;
             core.Settings.IsPasswordAutosaveEnabled = false;
             core.Settings.IsGeneralAutofillEnabled = false;
-            core.Settings.UserAgent += " CaldevoWindows/0.2.15 CyreMexWindows/0.2.15";
+            core.Settings.UserAgent += $" CaldevoWindows/{AppConfiguration.NativeVersion} CyreMexWindows/{AppConfiguration.NativeVersion}";
             // Decides every navigation in the main view. A callback outside a sign-in is refused.
             // During a sign-in, provider pages load, reaching a trusted app page ends the session,
             // and everything else is refused. Outside a sign-in, TryBegin may start a session;
@@ -628,10 +614,9 @@ internal sealed class MainForm : Form
             };
             core.PermissionRequested += (_, args) =>
             {
-                var kind = args.PermissionKind;
                 // Camera and microphone decisions are never saved, so NativeCaptureGuard judges
                 // each request against the current visibility and sign-in state.
-                if (kind is CoreWebView2PermissionKind.Camera or CoreWebView2PermissionKind.Microphone) args.SavesInProfile = false;
+                if (args.PermissionKind is CoreWebView2PermissionKind.Camera or CoreWebView2PermissionKind.Microphone) args.SavesInProfile = false;
                 args.State = NativeCaptureGuard.Permission(core.Source, args.Uri, runtime?.IsHealthy ?? false, authorization.Active, Visible, args.PermissionKind);
             };
             // A failed browser process ends the whole attempt, like any other failure.
@@ -1002,7 +987,7 @@ internal sealed class MainForm : Form
             {
                 type = "cyremex-update-status",
                 state,
-                currentVersion = "0.2.15",
+                currentVersion = AppConfiguration.NativeVersion,
                 availableVersion = available,
                 platform = "windows",
             }));
@@ -1026,7 +1011,7 @@ internal sealed class MainForm : Form
                 return;
             }
             var nativeUpdate = await new NativeUpdateInstaller(configuration, () => Current()).CheckAsync(cancellation, true);
-            if (nativeUpdate is not null && NativeUpdateBridge.UpdateAvailable(nativeUpdate, "0.2.15", configuration.ValidateRuntime()))
+            if (nativeUpdate is not null && NativeUpdateBridge.UpdateAvailable(nativeUpdate, AppConfiguration.NativeVersion, configuration.ValidateRuntime()))
             {
                 Send("native-update-required", nativeUpdate.NativeVersion);
                 return;
@@ -1071,7 +1056,7 @@ internal sealed class MainForm : Form
         // window conditions and the page source are checked again because the page may have
         // changed while the script ran.
         return await core.ExecuteScriptAsync(script) == "true" && KitchenWindowReady && core.Source == source
-            && Screen.AllScreens.Any(screen => { var v = Rectangle.Intersect(screen.WorkingArea, Bounds); return v.Width >= 80 && v.Height >= 40; });
+            && KitchenOnScreen;
     }
 
     /// <summary>
@@ -1268,13 +1253,13 @@ internal sealed class MainForm : Form
             {
                 if (!CurrentMainDocument(receipt)) return false;
                 RestoreWindow();
-                var message = JsonSerializer.Serialize(new { type = "caldevo-recipe-saver-import", importRecipeId = receipt.RecipeId });
+                var importMessage = JsonSerializer.Serialize(new { type = "caldevo-recipe-saver-import", importRecipeId = receipt.RecipeId });
                 var query = RecipeSaverMainReview.ReceiptQuery(receipt);
                 // The review gets a readiness check, a way to post the import message, and a
                 // receipt query whose every run is limited to 3 seconds.
                 return await RecipeSaverMainReview.AcceptAsync(
                     () => CurrentMainDocument(receipt) && KitchenWindowReady,
-                    () => core.PostWebMessageAsJson(message),
+                    () => core.PostWebMessageAsJson(importMessage),
                     async reviewCancellation => await core.ExecuteScriptAsync(query).WaitAsync(TimeSpan.FromSeconds(3), reviewCancellation) == "true",
                     reviewToken);
             }, token);
@@ -1291,7 +1276,7 @@ internal sealed class MainForm : Form
     /// receipt. It throws if the runtime was replaced or stopped at any point, if the status is not
     /// a success, or if the body exceeds 1 MiB.
     /// </summary>
-    private async Task<RecipeSaverReceipt> ImportRecipeSaverCaptureAsync(JsonElement payload, CancellationToken transfer)
+    private async Task<RecipeSaverReceipt> ImportRecipeSaverCaptureAsync(JsonElement payload, CancellationToken cancellation)
     {
         var ownedRuntime = runtime;
         bool OwnedImportCurrent() => !closed && ReferenceEquals(runtime, ownedRuntime)
@@ -1307,13 +1292,13 @@ internal sealed class MainForm : Form
         using var http = new HttpRequestMessage(HttpMethod.Post, new Uri(AppConfiguration.AppOrigin, "api/import/recipe-source"));
         http.Headers.TryAddWithoutValidation("Origin", AppConfiguration.AppOrigin.GetLeftPart(UriPartial.Authority));
         http.Content = new StringContent(payload.GetRawText(), Encoding.UTF8, "application/json");
-        using var response = await client.SendAsync(http, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, transfer);
+        using var response = await client.SendAsync(http, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, cancellation);
         if (!OwnedImportCurrent() || !response.IsSuccessStatusCode) throw new InvalidOperationException();
-        using var stream = await response.Content.ReadAsStreamAsync(transfer);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellation);
         using var buffer = new MemoryStream();
         var chunk = new byte[8192];
         int read;
-        while ((read = await stream.ReadAsync(chunk, transfer)) > 0)
+        while ((read = await stream.ReadAsync(chunk, cancellation)) > 0)
         {
             // Example: with 1,045,000 bytes buffered, an 8,192-byte chunk would make 1,053,192,
             // which is over 1,048,576, so the read stops with InvalidDataException before that
