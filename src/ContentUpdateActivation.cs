@@ -30,7 +30,7 @@ internal static class ContentUpdateActivation
         using var current = Process.GetCurrentProcess();
         // Start time is stored as UTC ticks, so a reused process id with a different start time is
         // rejected later in Apply.
-        ContentUpdateStore.Json(Path.Combine(attempt, "request.json"), new { parentProcessId = current.Id, parentStartedTicks = current.StartTime.ToUniversalTime().Ticks, nativeVersion = "0.2.15" });
+        ContentUpdateStore.Json(Path.Combine(attempt, "request.json"), new { parentProcessId = current.Id, parentStartedTicks = current.StartTime.ToUniversalTime().Ticks, nativeVersion = AppConfiguration.NativeVersion });
         var start = Launch(configuration, "--apply-content-update", Path.GetFileName(attempt));
         start.CreateNoWindow = true;
         // A null from Process.Start is treated as invalid; the handle is disposed at once because
@@ -66,7 +66,7 @@ internal static class ContentUpdateActivation
         if (configuration.IsDDriveInstallation)
         {
             DDriveInstallation.Require(configuration);
-            var baseline = Path.Combine(configuration.BaseDirectory, "content-update-baseline.json");
+            var baseline = Path.Combine(configuration.BaseDirectory, ContentUpdateStore.BaselineName);
             ContentUpdateStore.Safe(baseline);
             if (!File.Exists(baseline)) throw ContentManifest.Invalid();
         }
@@ -124,7 +124,7 @@ internal static class ContentUpdateActivation
             // The request must have exactly these three keys, and its native version must equal
             // the constant that Start wrote.
             ContentManifest.Exact(requestRoot, new[] { "parentProcessId", "parentStartedTicks", "nativeVersion" });
-            if (requestRoot.GetProperty("nativeVersion").GetString() != "0.2.15") throw ContentManifest.Invalid();
+            if (requestRoot.GetProperty("nativeVersion").GetString() != AppConfiguration.NativeVersion) throw ContentManifest.Invalid();
             var parentProcessId = requestRoot.GetProperty("parentProcessId").GetInt32();
             var parentStartedTicks = requestRoot.GetProperty("parentStartedTicks").GetInt64();
             describe("Finishing the current app session. Your saved kitchen stays in its existing profile.");
@@ -197,7 +197,7 @@ internal static class ContentUpdateActivation
                     // Ready only if the file names this candidate's id and start ticks, the target
                     // build and the same native version, and reports both visible and hydrated;
                     // any mismatch leaves hydrated false and ends in rollback.
-                    hydrated = root.GetProperty("processId").GetInt32() == candidate.Id && root.GetProperty("startedTicks").GetInt64() == candidateStartedTicks && root.GetProperty("buildId").GetString() == readyTarget.BuildId && root.GetProperty("nativeVersion").GetString() == "0.2.15" && root.GetProperty("visible").GetBoolean() && root.GetProperty("hydrated").GetBoolean();
+                    hydrated = root.GetProperty("processId").GetInt32() == candidate.Id && root.GetProperty("startedTicks").GetInt64() == candidateStartedTicks && root.GetProperty("buildId").GetString() == readyTarget.BuildId && root.GetProperty("nativeVersion").GetString() == AppConfiguration.NativeVersion && root.GetProperty("visible").GetBoolean() && root.GetProperty("hydrated").GetBoolean();
                     break;
                 }
                 Thread.Sleep(150);

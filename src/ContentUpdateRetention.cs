@@ -205,20 +205,20 @@ internal static class ContentUpdateRetention
             if (file == "prepared")
             {
                 // Compares the whole file text with no trimming, so a trailing newline fails.
-                if (File.ReadAllText(entry) != "CyreMex content updates v1") throw ContentManifest.Invalid(null);
+                if (File.ReadAllText(entry) != ContentUpdateStore.OwnerText) throw ContentManifest.Invalid(null);
                 continue;
             }
             if (file == ".staging-owner")
             {
                 // The owner text must end with this folder's own name, so a marker copied from
                 // another attempt is rejected.
-                if (File.ReadAllText(entry) != $"CyreMex content updates v1:{attempt}")
+                if (File.ReadAllText(entry) != $"{ContentUpdateStore.OwnerText}:{attempt}")
                     throw ContentManifest.Invalid(null);
                 continue;
             }
-            // A live acknowledgement can race, so every present field must be exact and schema valid.
-            if (new FileInfo(entry).Length > 64 * 1024) throw ContentManifest.Invalid(null);
             // Keep bounded result details for operation history, not millions of entries.
+            if (new FileInfo(entry).Length > 64 * 1024) throw ContentManifest.Invalid(null);
+            // A live acknowledgement can race, so every present field must be exact and schema valid.
             using var document = JsonDocument.Parse(ContentUpdateStore.Read(entry));
             var root = document.RootElement;
             switch (file)
@@ -226,14 +226,14 @@ internal static class ContentUpdateRetention
                 case "helper.json": ContentManifest.Exact(root, "processId", "startedTicks"); break;
                 case "request.json":
                     ContentManifest.Exact(root, "parentProcessId", "parentStartedTicks", "nativeVersion");
-                    if (root.GetProperty("nativeVersion").GetString() != "0.2.15")
+                    if (root.GetProperty("nativeVersion").GetString() != AppConfiguration.NativeVersion)
                         throw ContentManifest.Invalid(null);
                     break;
                 case "ready.json":
                     ContentManifest.Exact(root, "processId", "startedTicks", "buildId", "nativeVersion", "visible", "hydrated");
                     // Ready for a new kitchen history is not evidence for another build or native release.
                     if (root.GetProperty("buildId").GetString() != target.BuildId
-                        || root.GetProperty("nativeVersion").GetString() != "0.2.15")
+                        || root.GetProperty("nativeVersion").GetString() != AppConfiguration.NativeVersion)
                         throw ContentManifest.Invalid(null);
                     break;
                 case "result.json":

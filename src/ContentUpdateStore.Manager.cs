@@ -77,7 +77,7 @@ internal sealed class ContentUpdateStore
  internal static async Task<byte[]> ReadFeedAsync(HttpClient client,CancellationToken token,bool quiet=false)
  {
   // The non-quiet path hands reading and its size cap to ContentFeedReader.
-  if(!quiet)return await ContentFeedReader.ReadAsync(client,Feed,8_388_608,token);
+  if(!quiet)return await ContentFeedReader.ReadAsync(client,Feed,ContentManifest.MaximumEnvelope,token);
   // Quiet checks get a four-second deadline linked to the caller's token, so either one cancels
   // the request.
   using var deadline=CancellationTokenSource.CreateLinkedTokenSource(token);deadline.CancelAfter(TimeSpan.FromSeconds(4));
@@ -86,7 +86,7 @@ internal sealed class ContentUpdateStore
   // nothing local is changed before this point.
   if(response.StatusCode==HttpStatusCode.NotFound)throw new HttpRequestException("The changes-only update feed is unavailable. Your current app and kitchen are kept.");
   if(response.StatusCode!=HttpStatusCode.OK)throw new HttpRequestException("Changes-only updates could not be checked. Your kitchen is kept.");
-  return await NativeUpdateInstaller.ReadLimitedAsync(response,8_388_608,deadline.Token);
+  return await NativeUpdateInstaller.ReadLimitedAsync(response,ContentManifest.MaximumEnvelope,deadline.Token);
  }
   internal async Task<ContentPrepared> PrepareAsync(ContentManifest target,HttpClient client,IProgress<ContentProgress>? progress,CancellationToken token)
   {

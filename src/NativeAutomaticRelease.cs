@@ -26,31 +26,31 @@ internal static class NativeAutomaticRelease {
    if(!File.Exists(receiptFile) || !File.Exists(seedFile)) return false;
    using var receipt=await ReadAsync(receiptFile,cancellationToken); using var seed=await ReadAsync(seedFile,cancellationToken);
    var installedBuild=ContentUpdateStore.BundledBuild(configuration);
-   var r=receipt.RootElement; var s=seed.RootElement;
+   var receiptRoot=receipt.RootElement; var seedRoot=seed.RootElement;
    // Both documents must name the same schema, product, native version and build as the bundled
    // build, and the seed must also carry the pinned certificate digest. A missing property throws
    // KeyNotFoundException out of GetProperty.
-   if(r.GetProperty("schemaVersion").GetInt32()!=1 || r.GetProperty("product").GetString()!="CyreMex" || r.GetProperty("channel").GetString()!="development" || r.GetProperty("nativeVersion").GetString()!="0.2.15" || r.GetProperty("buildId").GetString()!=installedBuild || s.GetProperty("schemaVersion").GetInt32()!=1 || s.GetProperty("product").GetString()!="CyreMex" || s.GetProperty("nativeVersion").GetString()!="0.2.15" || s.GetProperty("buildId").GetString()!=installedBuild || s.GetProperty("certificateSha256").GetString()!="3ffa6e45424cecf49df682baeeeb267832d535826002b269a133f6af70cfb132")
+   if(receiptRoot.GetProperty("schemaVersion").GetInt32()!=1 || receiptRoot.GetProperty("product").GetString()!="CyreMex" || receiptRoot.GetProperty("channel").GetString()!="development" || receiptRoot.GetProperty("nativeVersion").GetString()!=AppConfiguration.NativeVersion || receiptRoot.GetProperty("buildId").GetString()!=installedBuild || seedRoot.GetProperty("schemaVersion").GetInt32()!=1 || seedRoot.GetProperty("product").GetString()!="CyreMex" || seedRoot.GetProperty("nativeVersion").GetString()!=AppConfiguration.NativeVersion || seedRoot.GetProperty("buildId").GetString()!=installedBuild || seedRoot.GetProperty("certificateSha256").GetString()!=NativeSelectedRelease.AndroidCertificate)
     throw new InvalidOperationException("The installed update information could not be verified. Your kitchen is kept.");
-   var setup=r.GetProperty("setupPath").GetString()??""; var setupHash=r.GetProperty("sha256").GetString()??"";
+   var setup=receiptRoot.GetProperty("setupPath").GetString()??""; var setupHash=receiptRoot.GetProperty("sha256").GetString()??"";
    // The setup path must be absolute and not start with a double backslash. The hash must be
    // exactly 64 uppercase hex digits, because later checks compare it ordinally with the package
    // hash.
-   if(!Path.IsPathFullyQualified(setup)||setup.StartsWith("\\\\",StringComparison.Ordinal)||!Regex.IsMatch(setupHash,"^[A-F0-9]{64}$")||r.GetProperty("bytes").GetInt64()<=0)
+   if(!Path.IsPathFullyQualified(setup)||setup.StartsWith("\\\\",StringComparison.Ordinal)||!Regex.IsMatch(setupHash,"^[A-F0-9]{64}$")||receiptRoot.GetProperty("bytes").GetInt64()<=0)
     throw new InvalidOperationException("The installed update source could not be verified. Your kitchen is kept.");
    var activeManifest=Path.Combine(configuration.ProfileDirectory,"Updates","Releases","cyremex-update.json");
    if(File.Exists(activeManifest)){
     NativeSelectedRelease.RequireOwned(Path.GetDirectoryName(activeManifest)!);
     using var existing=await ReadAsync(activeManifest,cancellationToken);
     var current=NativeUpdatePackage.Parse(existing.RootElement.GetRawText());
-    var sameInstalled=current.BuildId==installedBuild && current.NativeVersion=="0.2.15";
-    var newer=current.NewerThan("0.2.15",installedBuild);
+    var sameInstalled=current.BuildId==installedBuild && current.NativeVersion==AppConfiguration.NativeVersion;
+    var newer=current.NewerThan(AppConfiguration.NativeVersion,installedBuild);
     // A cache for the installed build must also match the receipt hash, the size and the seed. A
     // newer cache only has to pass the file checks. If the installed-build cache fails, control
     // falls through and republishes it from the source folder. If a newer cache fails, the method
     // throws, so a newer release is never overwritten.
     if(sameInstalled||newer)try{
-     if(sameInstalled && (current.Sha256!=setupHash||current.Bytes!=r.GetProperty("bytes").GetInt64()||!MatchesSeed(existing.RootElement.GetProperty("downloads").GetProperty("android"),s)))
+     if(sameInstalled && (current.Sha256!=setupHash||current.Bytes!=receiptRoot.GetProperty("bytes").GetInt64()||!MatchesSeed(existing.RootElement.GetProperty("downloads").GetProperty("android"),seedRoot)))
       throw new InvalidOperationException("The cached package does not match its installed release.");
      await VerifyCacheAsync(Path.GetDirectoryName(activeManifest)!,existing.RootElement,current,cancellationToken);return true;
     }catch(Exception ex) when(ex is IOException or InvalidOperationException or KeyNotFoundException or FormatException or JsonException){
@@ -62,7 +62,7 @@ internal static class NativeAutomaticRelease {
    if(!File.Exists(setup)||!File.Exists(manifest)) return false;
    using var release=await ReadAsync(manifest,cancellationToken); var package=NativeUpdatePackage.Parse(release.RootElement.GetRawText());
    var android=release.RootElement.GetProperty("downloads").GetProperty("android");
-   if(package.NativeVersion!="0.2.15"||package.BuildId!=installedBuild||package.FileName!=Path.GetFileName(setup)||package.Sha256!=setupHash||package.Bytes!=r.GetProperty("bytes").GetInt64()||!MatchesSeed(android,s))
+   if(package.NativeVersion!=AppConfiguration.NativeVersion||package.BuildId!=installedBuild||package.FileName!=Path.GetFileName(setup)||package.Sha256!=setupHash||package.Bytes!=receiptRoot.GetProperty("bytes").GetInt64()||!MatchesSeed(android,seedRoot))
     throw new InvalidOperationException("The automatic update package does not match this installation. Your kitchen is kept.");
    // Publishing comes first, and the check then reads the copies in the profile folder, not the
    // source files.
@@ -79,11 +79,11 @@ internal static class NativeAutomaticRelease {
   // The Windows setup file is checked first, through the package's own VerifyAsync, before any
   // Android field is read.
   await windows.VerifyAsync(Path.Combine(directory,windows.FileName),cancellationToken);
-  var the=manifest.GetProperty("downloads").GetProperty("android"); var name=the.GetProperty("fileName").GetString()??"";var digest=the.GetProperty("sha256").GetString()??"";var bytes=the.GetProperty("bytes").GetInt64();
+  var android=manifest.GetProperty("downloads").GetProperty("android"); var name=android.GetProperty("fileName").GetString()??"";var digest=android.GetProperty("sha256").GetString()??"";var bytes=android.GetProperty("bytes").GetInt64();
   // The version name and file name are built from the Windows native version, so both platforms
   // must ship the same version. Unlike the receipt hash, the digest may be in either case here.
   // The size cap is 512 × 1024 × 1024 = 536,870,912 bytes.
-  if(the.GetProperty("url").GetString()!="/api/ai-updates/download/android"||the.GetProperty("packageId").GetString()!="com.caldevo.ai"||the.GetProperty("versionName").GetString()!=windows.NativeVersion+"-development"||the.GetProperty("versionCode").GetInt32()<=0||the.GetProperty("certificateSha256").GetString()?.ToLowerInvariant()!="3ffa6e45424cecf49df682baeeeb267832d535826002b269a133f6af70cfb132"||name!="CyreMex-Android-INDEPENDENT-DEVELOPMENT-"+windows.NativeVersion+".apk"||!Regex.IsMatch(digest,"^[a-fA-F0-9]{64}$")||bytes<=0||bytes>512L*1024*1024)throw new InvalidOperationException("The cached Android update information could not be verified.");
+  if(android.GetProperty("url").GetString()!="/api/ai-updates/download/android"||android.GetProperty("packageId").GetString()!="com.caldevo.ai"||android.GetProperty("versionName").GetString()!=windows.NativeVersion+"-development"||android.GetProperty("versionCode").GetInt32()<=0||android.GetProperty("certificateSha256").GetString()?.ToLowerInvariant()!=NativeSelectedRelease.AndroidCertificate||name!="CyreMex-Android-INDEPENDENT-DEVELOPMENT-"+windows.NativeVersion+".apk"||!Regex.IsMatch(digest,"^[a-fA-F0-9]{64}$")||bytes<=0||bytes>512L*1024*1024)throw new InvalidOperationException("The cached Android update information could not be verified.");
  // FileShare.Read keeps other writers out while the file is open, so the bytes that get hashed are
  // the bytes that were measured.
  var path=Path.Combine(directory,name);UpdatePaths.RequireRealAncestors(path);using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);

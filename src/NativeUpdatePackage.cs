@@ -29,7 +29,7 @@ internal sealed record NativeUpdatePackage(string NativeVersion, string BuildId,
     /// <summary>
     /// The fixed ceiling NativeUpdateInstaller.CopyAsync enforces on any installer transfer.
     /// </summary>
-    private const long MaximumBytes = 805306368L;
+    internal const long MaximumBytes = 805306368L;
 
     internal bool Online { get; init; }
     internal bool OnlineCheckFailed { get; init; }

@@ -216,7 +216,7 @@ internal sealed class NativeUpdateInstaller
             received += read;
             // Two ceilings apply: the declared size, and a fixed upper bound that holds even if
             // the declared size is larger.
-            if (received > bytes || received > 805306368L)
+            if (received > bytes || received > NativeUpdatePackage.MaximumBytes)
                 throw new InvalidOperationException("The update file exceeds its verified size.");
             await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
             // Percent is received * 100 / bytes in long arithmetic: 32768 of 131072 bytes reports

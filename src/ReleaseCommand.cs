@@ -374,7 +374,7 @@ internal sealed class NativeUpdateForm : Form
         get
         {
             if (!signedContentCurrent || contentPackage is not null || nativePackage is null) return false;
-            try { return NativeUpdateBridge.UpdateAvailable(nativePackage, "0.2.15", configuration.ValidateRuntime()); }
+            try { return NativeUpdateBridge.UpdateAvailable(nativePackage, AppConfiguration.NativeVersion, configuration.ValidateRuntime()); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { return false; }
         }
     }
@@ -421,7 +421,7 @@ internal sealed class NativeUpdateForm : Form
                 // D drive.
                 signedContentCurrent = true;
                 var native = await updater.CheckAsync(cancellation.Token, false);
-                if (NativeUpdateBridge.NativeReviewAllowed(signedContentCurrent, contentPackage, native, "0.2.15", configuration.ValidateRuntime()))
+                if (NativeUpdateBridge.NativeReviewAllowed(signedContentCurrent, contentPackage, native, AppConfiguration.NativeVersion, configuration.ValidateRuntime()))
                 {
                     nativePackage = native;
                     status.Text = $"A newer Windows application package is required: {native!.NativeVersion}, build {native.BuildId}.\n\nChanges-only updates cannot replace these native program files. This is a FULL unsigned development installer ({native.Bytes:N0} bytes), not a changes-only download.\n\nNothing has been downloaded. Choose ‘Download and install full update’ only if you approve this complete application replacement. Your saved kitchen stays in its existing profile.";
@@ -473,7 +473,7 @@ internal sealed class NativeUpdateForm : Form
                     signedContentCurrent,
                     contentPackage,
                     native,
-                    "0.2.15",
+                    AppConfiguration.NativeVersion,
                     configuration.ValidateRuntime(),
                     explicitNativeApproval,
                     (package, token) => updater.PrepareAsync(package, null, new Progress<int>(value =>
