@@ -13,9 +13,9 @@ internal sealed record AppConfiguration(
     string ProfileDirectory) {
     internal const string ProductName = "CyreMex";
     internal const string NativeVersion = "0.2.15";
-    private static int isolatedPort = 3093;
+    private static int currentPort = 3093;
 
-    internal static int Port => isolatedPort;
+    internal static int Port => currentPort;
     /// <summary>
     /// The build the installed runtime carries now, read from its BUILD_ID on each call, so after
     /// a content update's runtime swap it is the new build (unlike ContentUpdateStore.BundledBuild,
@@ -37,7 +37,7 @@ internal sealed record AppConfiguration(
             throw new InvalidOperationException(
                 "A verified isolated GUI fixture is required.");
         }
-        isolatedPort = port;
+        currentPort = port;
     }
 
     internal static Uri AppOrigin =>

@@ -27,11 +27,11 @@ internal static class ApplicationMutexOwnershipTests {
         var checks = new List<string>();
         try {
             var scope = Guid.NewGuid().ToString("N");
-            var nameA = TestPrefix + scope;
+            var sharedName = TestPrefix + scope;
 
             // The helper takes and releases the mutex but keeps its handle open, so the named
             // object already exists, unowned, when the child tries it.
-            using (var helper = new Mutex(false, nameA)) {
+            using (var helper = new Mutex(false, sharedName)) {
                 Pass(helper.WaitOne(0),
                     "Synthetic helper acquires mutex.",
                     checks);
@@ -45,7 +45,7 @@ internal static class ApplicationMutexOwnershipTests {
                     "Helper handle remains alive throughout child acquisition.",
                     checks);
 
-                Pass(ApplicationMutexOwnership.TryAcquire(nameA, out var owner),
+                Pass(ApplicationMutexOwnership.TryAcquire(sharedName, out var owner),
                     "Existing unowned mutex is acquired.",
                     checks);
                 try {
@@ -75,10 +75,10 @@ internal static class ApplicationMutexOwnershipTests {
             }
 
             var abandonedScope = Guid.NewGuid().ToString("N");
-            var namedAbandoned = TestPrefix + abandonedScope;
+            var abandonedName = TestPrefix + abandonedScope;
             // This handle keeps the named object alive after the abandoning child exits, so the
             // abandoned state is still there to recover.
-            using (var retained = new Mutex(false, namedAbandoned)) {
+            using (var retained = new Mutex(false, abandonedName)) {
                 Pass(Probe(abandonedScope, root, "abandon") == 0,
                     "Child exits while retaining its owned handle.",
                     checks);
@@ -98,11 +98,11 @@ internal static class ApplicationMutexOwnershipTests {
             }
 
             var freshScope = Guid.NewGuid().ToString("N");
-            var namedFresh = TestPrefix + freshScope;
+            var freshName = TestPrefix + freshScope;
             // No handle to this name exists yet, so TryAcquire creates the mutex as well as taking
             // it.
             Pass(ApplicationMutexOwnership.TryAcquire(
-                    namedFresh, out var fresh),
+                    freshName, out var fresh),
                 "Fresh named mutex is acquired.",
                 checks);
             try {

@@ -138,11 +138,11 @@ internal sealed class LocalRuntime : IDisposable
                 }
                 // The value read here is the id of the process that owns the port. It is null
                 // while nothing is listening yet, and the loop keeps waiting in that case.
-                var port = LoopbackOwner.ReadPortOwner();
-                if (port is not null && port != child.Id)
+                var portOwner = LoopbackOwner.ReadPortOwner();
+                if (portOwner is not null && portOwner != child.Id)
                     throw new InvalidOperationException(
                         "A different app took CyreMex's local port. CyreMex has stopped safely. Close the other app and try again.");
-                if (port == child.Id)
+                if (portOwner == child.Id)
                 {
                     try
                     {

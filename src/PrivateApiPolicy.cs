@@ -11,11 +11,11 @@ internal static class PrivateApiPolicy {
     /// /api/import/recipe-timing-refresh; the query is ignored. Addresses that do not parse, such
     /// as some data: or blob: addresses, give false rather than an exception.
     /// </summary>
-    internal static bool BlockExternal(string uri) {
-        if (NavigationPolicy.IsTrusted(uri) || !Uri.TryCreate(uri, UriKind.Absolute, out var address)) {
+    internal static bool BlockExternal(string address) {
+        if (NavigationPolicy.IsTrusted(address) || !Uri.TryCreate(address, UriKind.Absolute, out var uri)) {
             return false;
         }
-        var path = Uri.UnescapeDataString(address.AbsolutePath);
+        var path = Uri.UnescapeDataString(uri.AbsolutePath);
         return path == "/api/household-sync" || path.StartsWith("/api/household-sync/", StringComparison.Ordinal) ||
             path is "/api/import/recipe-source" or "/api/import/recipe-timing-refresh";
     }

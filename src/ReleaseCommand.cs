@@ -68,15 +68,15 @@ internal static class NativeSelectedRelease
             throw new InvalidOperationException("This folder does not contain the matching CyreMex Android development release.");
         // The ancestor check runs again after CreateDirectory, because the folder may not have
         // existed when the first check ran.
-        var profile = Path.Combine(configuration.ProfileDirectory, "Updates");
-        UpdatePaths.RequireRealAncestors(profile);
-        Directory.CreateDirectory(profile);
-        UpdatePaths.RequireRealAncestors(profile);
-        var active = Path.Combine(profile, "Releases");
+        var updates = Path.Combine(configuration.ProfileDirectory, "Updates");
+        UpdatePaths.RequireRealAncestors(updates);
+        Directory.CreateDirectory(updates);
+        UpdatePaths.RequireRealAncestors(updates);
+        var active = Path.Combine(updates, "Releases");
         // GUID suffixes in "N" format (32 hex digits) make the staging and previous names unique,
         // so leftover folders from earlier runs never collide.
-        var staged = Path.Combine(profile, "Releases.importing-" + Guid.NewGuid().ToString("N"));
-        var previous = Path.Combine(profile, "Releases.previous-" + Guid.NewGuid().ToString("N"));
+        var staged = Path.Combine(updates, "Releases.importing-" + Guid.NewGuid().ToString("N"));
+        var previous = Path.Combine(updates, "Releases.previous-" + Guid.NewGuid().ToString("N"));
         // An existing Releases folder without the marker stops publishing before anything is
         // staged, so its files are left alone.
         if (Directory.Exists(active)) RequireOwned(active);
@@ -228,8 +228,8 @@ internal static class NativeUpdateBridge
     internal static bool Allowed(string source, string? current, bool healthy, bool authorizing, bool closed, bool visible, bool foreground, string? json)
     {
         if (!visible || !foreground || !NativeConnectionPolicy.TrustedMessage(source, current, healthy, authorizing, closed) ||
-            !Uri.TryCreate(source, UriKind.Absolute, out var sourceUriRaw) || !Uri.TryCreate(current, UriKind.Absolute, out var currentUri) ||
-            sourceUriRaw != currentUri || json?.Length > 256) return false;
+            !Uri.TryCreate(source, UriKind.Absolute, out var sourceUri) || !Uri.TryCreate(current, UriKind.Absolute, out var currentUri) ||
+            sourceUri != currentUri || json?.Length > 256) return false;
         try
         {
             using var document = JsonDocument.Parse(json!);

@@ -43,8 +43,7 @@ sealed class SingleInstanceActivation
     readonly long started;
     internal SingleInstanceActivation(string? testScope = null)
     {
-        DateTime startedAt = Process.GetCurrentProcess().StartTime;
-        started = startedAt.ToUniversalTime().Ticks;
+        started = Process.GetCurrentProcess().StartTime.ToUniversalTime().Ticks;
         using var identity = WindowsIdentity.GetCurrent();
         string userID = identity.User?.Value ?? throw new InvalidOperationException("Windows identity unavailable.");
         // A test scope must be a 32-hex-digit GUID in N format, or ParseExact throws. Formatting
@@ -82,10 +81,10 @@ sealed class SingleInstanceActivation
             value.WParam != IntPtr.Zero ||
             value.LParam != IntPtr.Zero ||
             GetProp(value.HWnd, marker) != new IntPtr(started)) return false;
-        GetWindowThreadProcessId(value.HWnd, out uint visiblePid);
+        GetWindowThreadProcessId(value.HWnd, out uint ownerPid);
         // Checking the owning process as well as the property stops a window in another process
         // that carries the same value from triggering restore.
-        if (visiblePid != Environment.ProcessId) return false;
+        if (ownerPid != Environment.ProcessId) return false;
         restore();
         // TryActivate waits for a result of 1 as proof that a restore happened.
         value.Result = new IntPtr(1);
@@ -109,16 +108,16 @@ sealed class SingleInstanceActivation
                 // Returning false stops EnumWindows as soon as the deadline passes partway through
                 // an enumeration.
                 if (clock.Elapsed >= limit) return false;
-                IntPtr expectedText = GetProp(window, marker);
-                if (expectedText == IntPtr.Zero) return true;
+                IntPtr taggedStart = GetProp(window, marker);
+                if (taggedStart == IntPtr.Zero) return true;
                 GetWindowThreadProcessId(window, out uint candidate);
                 // Windows of the current process are skipped so a process never activates itself.
-                if (candidate == Environment.ProcessId || !TrustedOwner(candidate, expectedText.ToInt64()))
+                if (candidate == Environment.ProcessId || !TrustedOwner(candidate, taggedStart.ToInt64()))
                     return true;
                 // Reading the owner and the property again after the slow process checks confirms
                 // that the handle was not reused by a different process in between.
                 GetWindowThreadProcessId(window, out uint after);
-                if (after != candidate || GetProp(window, marker) != expectedText) return true;
+                if (after != candidate || GetProp(window, marker) != taggedStart) return true;
                 // Gives the owning process permission to take the foreground, so its restore can
                 // bring its window forward.
                 AllowSetForegroundWindow(candidate);
@@ -136,8 +135,8 @@ sealed class SingleInstanceActivation
             if (activated) return true;
             // The sleep is capped at 100 ms and at the time left. A value of zero skips the sleep,
             // and the loop condition then ends the loop.
-            int remainingAttempt = (int)Math.Max(0, Math.Min(100, (limit - clock.Elapsed).TotalMilliseconds));
-            if (remainingAttempt > 0) Thread.Sleep(remainingAttempt);
+            int pause = (int)Math.Max(0, Math.Min(100, (limit - clock.Elapsed).TotalMilliseconds));
+            if (pause > 0) Thread.Sleep(pause);
         }
         return false;
     }
@@ -237,8 +236,7 @@ static class SingleInstanceActivationTests
     {
         try
         {
-            Guid scope = Guid.ParseExact(Program.Argument(args, "--test-scope")!, "N");
-            string testScope = scope.ToString("N");
+            string testScope = Guid.ParseExact(Program.Argument(args, "--test-scope")!, "N").ToString("N");
             string requestedRoot = Program.Argument(args, "--test-data-root")!;
             if (!Path.IsPathFullyQualified(requestedRoot)) return 90;
             string folder = Path.GetFullPath(requestedRoot);
