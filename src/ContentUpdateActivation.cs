@@ -138,11 +138,11 @@ internal static class ContentUpdateActivation
             // An abandoned mutex is still owned by this thread after the exception, so it counts
             // as acquired.
             using var lifecycle = new Mutex(false, AppConfiguration.MutexName);
-            bool lifecycleWasAbandoned;
-            try { lifecycleWasAbandoned = lifecycle.WaitOne(TimeSpan.FromSeconds(10)); }
-            catch (AbandonedMutexException) { lifecycleWasAbandoned = true; }
+            bool lifecycleAcquired;
+            try { lifecycleAcquired = lifecycle.WaitOne(TimeSpan.FromSeconds(10)); }
+            catch (AbandonedMutexException) { lifecycleAcquired = true; }
             // A false wait means another process still held the mutex after 10 seconds.
-            if (!lifecycleWasAbandoned) throw new InvalidOperationException("CyreMex was reopened before this update could start. Close it and check again.");
+            if (!lifecycleAcquired) throw new InvalidOperationException("CyreMex was reopened before this update could start. Close it and check again.");
             try
             {
                 // A journal left by an earlier interrupted attempt is rolled back first, because
@@ -178,14 +178,14 @@ internal static class ContentUpdateActivation
             // Readiness is polled every 150 ms for up to 75 seconds. The loop ends early if the
             // candidate exits or ready.json appears, and the first ready.json read decides the
             // outcome.
-            var stopwatch = DateTime.UtcNow.AddSeconds(75);
+            var readyDeadline = DateTime.UtcNow.AddSeconds(75);
             var ready = Path.Combine(attempt, "ready.json");
             var hydrated = false;
             // The target is parsed again with its own key because the earlier manifest and key are
             // scoped to the mutex block.
             using var readyTargetKey = ContentManifest.PublicKey();
             var readyTarget = ContentManifest.Parse(ContentUpdateStore.Read(Path.Combine(attempt, "target.json")), readyTargetKey);
-            while (DateTime.UtcNow < stopwatch)
+            while (DateTime.UtcNow < readyDeadline)
             {
                 candidate.Refresh();
                 if (candidate.HasExited) break;
@@ -205,7 +205,7 @@ internal static class ContentUpdateActivation
             if (!hydrated) throw new InvalidOperationException("The updated kitchen was not ready in time.");
             describe("Your updated kitchen is ready. Tidying older program files while you use Caldevo…");
             // Complete moves the journal into the attempt folder and prunes older attempts;
-            // BlockedAttempts counts the attempts that pruning kept.
+            // BlockedAttempts counts the attempts that pruning could not verify or remove.
             var retention = Complete(store, attempt);
             ContentUpdateStore.Json(Path.Combine(attempt, "result.json"), new { passed = true, state = "ready", buildId = readyTarget.BuildId });
             describe(retention.BlockedAttempts == 0 ? "Update complete. Your kitchen is ready." : "Update complete. Some older program files were retained because cleanup could not verify them.");
@@ -223,12 +223,12 @@ internal static class ContentUpdateActivation
                     // before its runtime is moved aside.
                     if (candidate is not null && !candidate.HasExited) { candidate.Kill(true); if (!candidate.WaitForExit(15000)) throw ContentManifest.Invalid(); }
                     using var lifecycle = new Mutex(false, AppConfiguration.MutexName);
-                    bool lifecycleWasAbandoned;
-                    try { lifecycleWasAbandoned = lifecycle.WaitOne(TimeSpan.FromSeconds(10)); }
-                    catch (AbandonedMutexException) { lifecycleWasAbandoned = true; }
+                    bool lifecycleAcquired;
+                    try { lifecycleAcquired = lifecycle.WaitOne(TimeSpan.FromSeconds(10)); }
+                    catch (AbandonedMutexException) { lifecycleAcquired = true; }
                     // If the mutex is not acquired within 10 seconds, recovery is abandoned and
                     // the journal is left for the next launch.
-                    if (!lifecycleWasAbandoned) throw ContentManifest.Invalid();
+                    if (!lifecycleAcquired) throw ContentManifest.Invalid();
                     try { Recover(configuration, null); }
                     finally { lifecycle.ReleaseMutex(); }
                     // Relaunches the restored app with no arguments.

@@ -23,8 +23,8 @@ internal static class ContentUpdateRetention
         // An early return, taken when a journal exists or there is no attempts folder, reports
         // zeros and writes no retention.json. A failure in the outer catch returns the counts so
         // far with blocked raised by one, also without writing the report.
-        var removed = 0;
-        var locations = 0;
+        var removedGenerations = 0;
+        var removedAttempts = 0;
         var blocked = 0;
         var store = new ContentUpdateStore(configuration);
         try
@@ -119,7 +119,7 @@ internal static class ContentUpdateRetention
                     foreach (var generation in record.Generations.Where(generation => !keep.Contains(generation.Path)).ToArray())
                     {
                         DeleteTree(generation.Path, generation.Files, generation.Directories);
-                        removed++;
+                        removedGenerations++;
                     }
                     // The attempt folder goes only when no subfolder is left. An attempt whose
                     // rollback-runtime is kept therefore keeps its folder and metadata.
@@ -140,7 +140,7 @@ internal static class ContentUpdateRetention
                         if (File.Exists(owner)) File.Delete(owner);
                         ContentUpdateStore.Safe(record.Directory);
                         Directory.Delete(record.Directory);
-                        locations++;
+                        removedAttempts++;
                     }
                 }
                 catch (Exception exception) when (
@@ -148,13 +148,13 @@ internal static class ContentUpdateRetention
                     or InvalidOperationException or JsonException) { blocked++; }
             }
             // This file is the only record Notice reads, through its BlockedAttempts value.
-            var report = new ContentRetentionReport(removed, locations, blocked);
+            var report = new ContentRetentionReport(removedGenerations, removedAttempts, blocked);
             ContentUpdateStore.Json(Path.Combine(store.Root, "retention.json"), report);
             return report;
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException
-            or InvalidOperationException or JsonException) { return new(removed, locations, blocked + 1); }
+            or InvalidOperationException or JsonException) { return new(removedGenerations, removedAttempts, blocked + 1); }
     }
 
     /// <summary>

@@ -382,7 +382,7 @@ internal sealed class ContentUpdateStore
 /// </summary>
 private sealed class PhaseProgress
 {
-  private readonly IProgress<ContentProgress>? Progress;
+  private readonly IProgress<ContentProgress>? progress;
   private readonly object gate=new();
   private readonly ContentProgressPhase phase;
   private readonly int filesTotal;
@@ -393,7 +393,7 @@ private sealed class PhaseProgress
 
   public PhaseProgress(IProgress<ContentProgress>? progress,ContentProgressPhase phase,int filesTotal,long bytesTotal=0)
   {
-   Progress=progress;this.phase=phase;this.filesTotal=filesTotal;this.bytesTotal=bytesTotal;
+   this.progress=progress;this.phase=phase;this.filesTotal=filesTotal;this.bytesTotal=bytesTotal;
    // Starting the clock at construction delays the first throttled report by at least 250 ms.
    lastReport=Stopwatch.GetTimestamp();
   }
@@ -401,7 +401,7 @@ private sealed class PhaseProgress
   /// <summary>
   /// The start report shows the whole phase as remaining.
   /// </summary>
-  internal void Start()=>Progress?.Report(new ContentProgress(phase,filesTotal,filesTotal,bytesTotal,bytesTotal));
+  internal void Start()=>progress?.Report(new ContentProgress(phase,filesTotal,filesTotal,bytesTotal,bytesTotal));
 
   internal void FileComplete(long bytes=0)
   {
@@ -424,7 +424,7 @@ private sealed class PhaseProgress
    lastReport=Stopwatch.GetTimestamp();
    // Remaining bytes also subtract the in-flight file's progress; with 1000 total, 400 completed
    // and 150 of the current file received, 450 are reported.
-   Progress?.Report(new ContentProgress(phase,filesTotal-filesCompleted,filesTotal,bytesTotal-bytesCompleted-currentFileBytes,bytesTotal));
+   progress?.Report(new ContentProgress(phase,filesTotal-filesCompleted,filesTotal,bytesTotal-bytesCompleted-currentFileBytes,bytesTotal));
   }
  }
 }
