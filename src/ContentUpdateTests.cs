@@ -86,8 +86,8 @@ internal static class ContentUpdateTests
             target.RequireTarget(baseline, baseline);
             Check(target.Files.Count == original.Count, "Valid complete target inventory with deletion");
 
-            var nextNative = Version.Parse("0.2.15");
-            var nativeNew = NativePackage($"{nextNative.Major}.{nextNative.Minor}.{nextNative.Build + 1}", "0.2.0-ai-preview-20261017000202-22222222");
+            var currentNative = Version.Parse("0.2.15");
+            var nativeNew = NativePackage($"{currentNative.Major}.{currentNative.Minor}.{currentNative.Build + 1}", "0.2.0-ai-preview-20261017000202-22222222");
             var nativeSame = NativePackage("0.2.15", "0.2.0-ai-preview-20261017000202-22222222");
             var nativeEqual = NativePackage("0.2.15", "0.2.0-ai-preview-20261017000101-11111111");
             var nativeOld = NativePackage("0.2.12", "0.2.0-ai-preview-20261017000202-22222222");
@@ -237,8 +237,8 @@ internal static class ContentUpdateTests
             Rejects(() => ContentManifest.Parse(duplicateEnvelope, key), "Duplicate signed JSON property rejected");
             var outer = JsonNode.Parse(envelope)!.AsObject();
             outer["url"] = "https://evil.example";
-            var parsedOuter = JsonSerializer.SerializeToUtf8Bytes(outer);
-            Rejects(() => ContentManifest.Parse(parsedOuter, key), "Arbitrary transport property rejected");
+            var extendedEnvelope = JsonSerializer.SerializeToUtf8Bytes(outer);
+            Rejects(() => ContentManifest.Parse(extendedEnvelope, key), "Arbitrary transport property rejected");
             Rejects(() => target.RequireTarget(baseline, target), "Replayed revision rejected");
             var wrongBase = Manifest(Files(changed, "0.2.0-ai-preview-20261017000202-22222222", 3, new string('a', 64)));
             Rejects(() => wrongBase.RequireTarget(baseline, baseline), "Wrong baseline hash rejected");
@@ -414,7 +414,7 @@ internal static class ContentUpdateTests
             var store = new ContentUpdateStore(config);
             var transfers = new List<string>();
             var progress = new List<ContentProgress>();
-            async Task ReuseLocal(ContentFile file, string destination, CancellationToken token)
+            async Task DownloadChanged(ContentFile file, string destination, CancellationToken token)
             {
                 transfers.Add(file.Path);
                 using var input = new MemoryStream(changed[file.Path]);
@@ -430,7 +430,7 @@ internal static class ContentUpdateTests
                 try
                 {
                     bool rejected = false;
-                    try { await store.PrepareAsync(target, key, ReuseLocal, new ImmediateProgress(_ => { }), CancellationToken.None); }
+                    try { await store.PrepareAsync(target, key, DownloadChanged, new ImmediateProgress(_ => { }), CancellationToken.None); }
                     catch (InvalidOperationException) { rejected = true; }
                     var attempts = Path.Combine(store.Root, "attempts");
                     Check(rejected && transfers.Count == 0 && !File.Exists(store.Journal) &&
@@ -440,7 +440,7 @@ internal static class ContentUpdateTests
                 }
                 finally { File.WriteAllBytes(file, original[corrupt]); }
             }
-            var prepared = await store.PrepareAsync(target, key, ReuseLocal, new ImmediateProgress(value =>
+            var prepared = await store.PrepareAsync(target, key, DownloadChanged, new ImmediateProgress(value =>
             {
                 progress.Add(value);
                 if (value.Phase == ContentProgressPhase.CopyUnchangedFiles && value.FilesCompleted == 0)
@@ -502,15 +502,15 @@ internal static class ContentUpdateTests
                 File.Exists(Path.Combine(prepared.Attempt, "transaction-recovered.json")),
                 "Interrupted activation restores verified previous runtime and retains bounded failure metadata");
             // Power loss after the journal is written and the old runtime is renamed.
-            var ambiguous = await store.PrepareAsync(target, key, ReuseLocal, new ImmediateProgress(_ => { }), CancellationToken.None);
+            var ambiguous = await store.PrepareAsync(target, key, DownloadChanged, new ImmediateProgress(_ => { }), CancellationToken.None);
             ContentUpdateStore.Json(store.Journal, new { attempt = Path.GetFileName(ambiguous.Attempt), phase = "prepared" });
             Directory.Move(config.RuntimeDirectory, Path.Combine(ambiguous.Attempt, "rollback-runtime"));
             ContentUpdateActivation.Recover(config, null, key);
             Check(config.ValidateRuntime() == "0.2.0-ai-preview-20261017000101-11111111" && !File.Exists(store.Journal),
                 "Power loss after old-runtime rename recovers");
-            var prepared3 = await store.PrepareAsync(target, key, ReuseLocal, new ImmediateProgress(_ => { }), CancellationToken.None);
-            ContentUpdateActivation.Activate(config, prepared3.Attempt, baseline, target);
-            ContentUpdateActivation.Complete(store, prepared3.Attempt, key);
+            var committed = await store.PrepareAsync(target, key, DownloadChanged, new ImmediateProgress(_ => { }), CancellationToken.None);
+            ContentUpdateActivation.Activate(config, committed.Attempt, baseline, target);
+            ContentUpdateActivation.Complete(store, committed.Attempt, key);
             Check(store.Current(baseline, key, true).Revision == 2 && !File.Exists(store.Journal), "Ready commit retains signed active revision and rollback");
 
             var skipped = changed.ToDictionary(f => f.Key, f => f.Value, StringComparer.Ordinal);
@@ -521,7 +521,7 @@ internal static class ContentUpdateTests
             Check(true, "Skipping revisions remains anchored to bundled baseline");
             var canary = Path.Combine(store.Root, "retained-canary.txt");
             File.WriteAllText(canary, "retain outside partial stage");
-            var rollbackFile = Path.Combine(prepared3.Attempt, "rollback-runtime", "server.js");
+            var rollbackFile = Path.Combine(committed.Attempt, "rollback-runtime", "server.js");
             var rollbackDigest = ContentManifest.Digest(File.ReadAllBytes(rollbackFile));
             var attemptsBeforeFailure = Directory.GetDirectories(Path.Combine(store.Root, "attempts")).Length;
 
@@ -558,7 +558,7 @@ internal static class ContentUpdateTests
                         "Canceled download removes only its unprepared owned stage");
                 }
             }
-            Check(!store.DiscardUnprepared(prepared3.Attempt, target) && Directory.Exists(prepared3.Attempt),
+            Check(!store.DiscardUnprepared(committed.Attempt, target) && Directory.Exists(committed.Attempt),
                 "Prepared and committed attempts are excluded from failure cleanup");
             Check(File.ReadAllText(canary) == "retain outside partial stage" &&
                 ContentManifest.Digest(File.ReadAllBytes(rollbackFile)) == rollbackDigest &&
@@ -571,7 +571,7 @@ internal static class ContentUpdateTests
             catch (InvalidOperationException) { Check(new FileInfo(badFile).Length == 0, "Oversized changed blob refused before write"); }
             var current = Path.Combine(config.RuntimeDirectory, "public", "shared.txt");
             File.WriteAllText(current, "tampered");
-            try { await store.PrepareAsync(future, key, ReuseLocal, new ImmediateProgress(_ => { }), CancellationToken.None); throw new Exception("Accepted damaged local file"); }
+            try { await store.PrepareAsync(future, key, DownloadChanged, new ImmediateProgress(_ => { }), CancellationToken.None); throw new Exception("Accepted damaged local file"); }
             catch (InvalidOperationException) { checks++; evidence.Add("Damaged unchanged local content rejects staging without network fallback"); }
             File.WriteAllBytes(current, changed["public/shared.txt"]);
             using (var missingFeed = new HttpClient(new MissingFeedHandler()))
@@ -605,7 +605,7 @@ internal static class ContentUpdateTests
             ContentUpdateActivation.Activate(config, fourth.Attempt, future, fourthManifest);
             var afterCompletion = ContentUpdateActivation.Complete(store, fourth.Attempt, key);
             Check(config.ValidateRuntime() == "0.2.0-ai-preview-20261017000404-44444444" &&
-                Directory.Exists(Path.Combine(prepared3.Attempt, "rollback-runtime")) &&
+                Directory.Exists(Path.Combine(committed.Attempt, "rollback-runtime")) &&
                 Directory.Exists(Path.Combine(fourth.Attempt, "rollback-runtime")) &&
                 !Directory.Exists(third.Attempt), "Three content generations retain original bundled baseline and only immediate verified rollback");
             Check(Directory.GetDirectories(Path.Combine(store.Root, "attempts")).Sum(a => Directory.GetDirectories(a)
@@ -630,7 +630,7 @@ internal static class ContentUpdateTests
                 File.ReadAllText(Path.Combine(linkTarget, "keep.txt")) == "outside must remain" && Directory.Exists(link),
                 "Retention refuses unknown and redirected attempts and preserves outside canaries");
             Check(File.ReadAllText(canary) == "retain outside partial stage" &&
-                ContentManifest.Digest(File.ReadAllBytes(Path.Combine(prepared3.Attempt, "rollback-runtime", "server.js"))) == rollbackDigest,
+                ContentManifest.Digest(File.ReadAllBytes(Path.Combine(committed.Attempt, "rollback-runtime", "server.js"))) == rollbackDigest,
                 "Bounded retention preserves original baseline and unrelated metadata canary");
 
             // A later activation-start crash must have the same bounded retention result.

@@ -36,12 +36,12 @@ internal static partial class PortableTests {
         var outer = JsonNode.Parse(baselineEnvelope)!.AsObject();
         var signature = Convert.FromBase64String((string)outer["signature"]!);
         signature[9] ^= 1;
-        var resigned = outer.DeepClone().AsObject();
-        resigned["signature"] = Convert.ToBase64String(signature);
+        var changedSignature = outer.DeepClone().AsObject();
+        changedSignature["signature"] = Convert.ToBase64String(signature);
         var extra = outer.DeepClone().AsObject();
         extra["url"] = "https://content.example/";
         var wrongBuild = new Dictionary<string, byte[]>(original) { [".next/BUILD_ID"] = ContentUpdateTests.Bytes(first + "\n") };
-        Check(new[] { JsonSerializer.SerializeToUtf8Bytes(resigned), JsonSerializer.SerializeToUtf8Bytes(extra),
+        Check(new[] { JsonSerializer.SerializeToUtf8Bytes(changedSignature), JsonSerializer.SerializeToUtf8Bytes(extra),
                 Envelope(ContentUpdateTests.Files(wrongBuild, first, 1)) }
             .All(envelope => Throws<InvalidOperationException>(() => ContentManifest.Parse(envelope, key))),
             "A changed signature, an extra envelope key and a BUILD_ID that is not the build are refused");
