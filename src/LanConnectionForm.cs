@@ -262,7 +262,7 @@ sealed class LanConnectionForm : Form
     /// events that arrive after a new attempt or a controller change are ignored; without a window
     /// handle BeginInvoke cannot be used, so those events are dropped.
     /// </summary>
-    private void Changed(JsonElement data) { if (IsDisposed || !IsHandleCreated) return; long generation = connection.Generation; long requestGeneration = attemptGeneration; BeginInvoke(() => { if (IsDisposed || generation != connection.Generation || requestGeneration != attemptGeneration) return; switch (NativeConnectV2.Text(data, "event")) { case "qr": DrawQr(data); break; case "invitation": expiresAt = data.GetProperty("expiresAt").GetInt64(); break; case "connect-request": message.Text = $"{data.GetProperty("peerName").GetString()} wants to connect. Do not connect to people you do not know."; reject.Visible = true; requests.Enqueue(data.Clone()); ShowNext(); break; case "household-needed": case "membership-committed": case "request-cancelled": Session(data); break; case "error": Failed(data.GetProperty("message").GetString()); break; } }); }
+    private void Changed(JsonElement data) { if (IsDisposed || !IsHandleCreated) return; long generation = connection.Generation; long attempt = attemptGeneration; BeginInvoke(() => { if (IsDisposed || generation != connection.Generation || attempt != attemptGeneration) return; switch (NativeConnectV2.Text(data, "event")) { case "qr": DrawQr(data); break; case "invitation": expiresAt = data.GetProperty("expiresAt").GetInt64(); break; case "connect-request": message.Text = $"{data.GetProperty("peerName").GetString()} wants to connect. Do not connect to people you do not know."; reject.Visible = true; requests.Enqueue(data.Clone()); ShowNext(); break; case "household-needed": case "membership-committed": case "request-cancelled": Session(data); break; case "error": Failed(data.GetProperty("message").GetString()); break; } }); }
     /// <summary>
     /// Session events count only for the session of the request last shown: a household-needed
     /// binding reports syncing, a membership-committed receipt finishes the attempt, and a
@@ -344,9 +344,9 @@ sealed class LanConnectionForm : Form
     /// </summary>
     internal static Task<bool> VerifyIsolatedConsent(LanConnection connection, JsonElement actual, JsonElement expected)
     {
-        bool active = connection.IsolatedTest && NativeConnectV2.Exact(expected, ["type", "sessionId", "requestId", "sessionHash", "peerName", "phrase", "approved"]) && NativeConnectV2.Text(expected, "type") == "native-confirmation" && expected.GetProperty("approved").ValueKind is JsonValueKind.True or JsonValueKind.False;
-        if (!active) throw new InvalidOperationException("Invalid isolated consent fixture.");
-        foreach (string value in new[] { "sessionId", "requestId", "sessionHash", "peerName", "phrase" }) if (NativeConnectV2.Text(actual, value) != NativeConnectV2.Text(expected, value)) throw new InvalidOperationException("The native peer or safety words do not match.");
+        bool validFixture = connection.IsolatedTest && NativeConnectV2.Exact(expected, ["type", "sessionId", "requestId", "sessionHash", "peerName", "phrase", "approved"]) && NativeConnectV2.Text(expected, "type") == "native-confirmation" && expected.GetProperty("approved").ValueKind is JsonValueKind.True or JsonValueKind.False;
+        if (!validFixture) throw new InvalidOperationException("Invalid isolated consent fixture.");
+        foreach (string field in new[] { "sessionId", "requestId", "sessionHash", "peerName", "phrase" }) if (NativeConnectV2.Text(actual, field) != NativeConnectV2.Text(expected, field)) throw new InvalidOperationException("The native peer or safety words do not match.");
         // Continuations run asynchronously so that a caller awaiting the result does not resume on
         // the form's thread.
         TaskCompletionSource<bool> result = new(TaskCreationOptions.RunContinuationsAsynchronously);

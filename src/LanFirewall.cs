@@ -146,11 +146,10 @@ internal static class LanFirewall {
             // the $r lookup on. The creation is replaced with exit 21, so a missing rule gives a
             // nonzero exit and nothing is written.
             int createStart = script.IndexOf("if($existing.Count -eq 0){", StringComparison.Ordinal);
-            int mutatingValidation = script.IndexOf("; $r=Get-NetFirewallRule", createStart, StringComparison.Ordinal);
+            int validationStart = script.IndexOf("; $r=Get-NetFirewallRule", createStart, StringComparison.Ordinal);
             // Preserve the exact nested guards; only make an absent rule a read-only miss.
-            script = script[..createStart] + "if($existing.Count -eq 0){exit 21}" + script[mutatingValidation..];
-            var start = PowerShellStart(script, DDriveInstallation.IsProgramDirectory(AppContext.BaseDirectory), true);
-            using var process = Process.Start(start);
+            script = script[..createStart] + "if($existing.Count -eq 0){exit 21}" + script[validationStart..];
+            using var process = Process.Start(PowerShellStart(script, DDriveInstallation.IsProgramDirectory(AppContext.BaseDirectory), true));
             if (process is not null) {
                 // Both pipes are drained at once so a full buffer cannot stall the child; the text
                 // is discarded.

@@ -120,12 +120,12 @@ internal static class NativeFeedbackTests {
     // Allowed refuses a status message even when every flag passes.
     ok(!NativeUpdateBridge.Allowed(trusted,trusted,true,false,false,true,true,updateStatus));
    }
-   using NativeQuietUpdateRequests disposed=new NativeQuietUpdateRequests();
+   using NativeQuietUpdateRequests samePage=new NativeQuietUpdateRequests();
    // An operation that only sees non-navigation events stays current and is emitted once before
    // Complete.
-   var disposedRequest=disposed.Begin(1,CancellationToken.None);int disposedFinals=0;
-   disposed.Navigation(false);disposed.Navigation(false);if(disposed.Current(disposedRequest,1))disposedFinals++;disposed.Complete(disposedRequest);
-   ok(disposedFinals==1);
+   var samePageRequest=samePage.Begin(1,CancellationToken.None);int samePageFinals=0;
+   samePage.Navigation(false);samePage.Navigation(false);if(samePage.Current(samePageRequest,1))samePageFinals++;samePage.Complete(samePageRequest);
+   ok(samePageFinals==1);
    string committed="0.2.0-ai-preview-20261014051954-3e26085c";
    string next="0.2.0-ai-preview-20261014061954-4e26085c";
    var package=new UpdatePackage("0.2.8",next,"fixture.exe",new string('A',64),100);
@@ -225,7 +225,7 @@ internal static class NativeFeedbackTests {
     using var document=JsonDocument.Parse(JsonSerializer.Serialize(extra));
     ok(!NativeInvitationPolicy.Request(document.RootElement,active.RootElement,peer,now));
    }
-   using var idle=JsonDocument.Parse(JsonSerializer.Serialize(new {binding=new {sessionId=session,sessionHash=hash}}));
+   using var binding=JsonDocument.Parse(JsonSerializer.Serialize(new {binding=new {sessionId=session,sessionHash=hash}}));
    var prompts=new Dictionary<string,JsonElement>(StringComparer.Ordinal);
    // Each of five rounds adds one prompt and checks that a cancellation for a foreign session
    // leaves it. It is then released by a matching cancellation on even rounds or a matching
@@ -258,10 +258,10 @@ internal static class NativeFeedbackTests {
    }
    // A binding matches only when both the session id and the hash agree; a null session never
    // matches.
-   ok(NativeConnectionFeedback.MatchesSession(idle.RootElement,session,hash));
-   ok(!NativeConnectionFeedback.MatchesSession(idle.RootElement,Guid.NewGuid().ToString(),hash));
-   ok(!NativeConnectionFeedback.MatchesSession(idle.RootElement,session,new string('b',64)));
-   ok(!NativeConnectionFeedback.MatchesSession(idle.RootElement,null,hash));
+   ok(NativeConnectionFeedback.MatchesSession(binding.RootElement,session,hash));
+   ok(!NativeConnectionFeedback.MatchesSession(binding.RootElement,Guid.NewGuid().ToString(),hash));
+   ok(!NativeConnectionFeedback.MatchesSession(binding.RootElement,session,new string('b',64)));
+   ok(!NativeConnectionFeedback.MatchesSession(binding.RootElement,null,hash));
    using var connection=new LanConnection(new AppConfiguration(root,root),()=>false,new LanTestOptions(["127.0.0.1"],1,2));
    var notices=new List<NativeConnectionFeedback>();
    // Each notice must carry the connection's current generation; a mismatch throws from inside the
@@ -285,10 +285,10 @@ internal static class NativeFeedbackTests {
     var settings=form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<LinkLabel>().Single(link=>link.Text=="Connection settings");
     typeof(LinkLabel).GetMethod("OnLinkClicked",BindingFlags.Instance|BindingFlags.NonPublic)!.Invoke(settings,new object[]{new LinkLabelLinkClickedEventArgs(new LinkLabel.Link())});
     ok(((ListBox)typeof(LanConnectionForm).GetField("phones",BindingFlags.Instance|BindingFlags.NonPublic)!.GetValue(form)!).Visible&&form.ClientSize.Height==490);
-    using var trusted=JsonDocument.Parse(JsonSerializer.Serialize(new {@event="connect-request",sessionId=session,requestId,sessionHash=hash,peerName="Owned test phone",phrase="apple bird chair lake",expiresAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()+300000}));
+    using var connectRequest=JsonDocument.Parse(JsonSerializer.Serialize(new {@event="connect-request",sessionId=session,requestId,sessionHash=hash,peerName="Owned test phone",phrase="apple bird chair lake",expiresAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()+300000}));
     using var invitation=JsonDocument.Parse(JsonSerializer.Serialize(new {@event="invitation",expiresAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()+300000}));
     // The invitation is delivered before the matching connect request.
-    changed.Invoke(form,new object[]{invitation.RootElement.Clone()});changed.Invoke(form,new object[]{trusted.RootElement.Clone()});
+    changed.Invoke(form,new object[]{invitation.RootElement.Clone()});changed.Invoke(form,new object[]{connectRequest.RootElement.Clone()});
     timer.Start();
    };
    // Any exception in a phase sets failed, stops the timer and closes the form; failed is asserted
@@ -325,14 +325,14 @@ internal static class NativeFeedbackTests {
       // The unrelated commit must leave finished false. A cancellation for another session with
       // the same request id is then sent.
       ok(!(bool)typeof(LanConnectionForm).GetField("finished",BindingFlags.Instance|BindingFlags.NonPublic)!.GetValue(form)!);
-      using(var peer=JsonDocument.Parse(JsonSerializer.Serialize(new{@event="request-cancelled",v=2,sessionId=Guid.NewGuid().ToString(),requestId,sessionHash=hash,state="rejected"})))
-       changed.Invoke(form,new object[]{peer.RootElement.Clone()});
+      using(var foreignCancel=JsonDocument.Parse(JsonSerializer.Serialize(new{@event="request-cancelled",v=2,sessionId=Guid.NewGuid().ToString(),requestId,sessionHash=hash,state="rejected"})))
+       changed.Invoke(form,new object[]{foreignCancel.RootElement.Clone()});
       break;
      case 4:
       // Approve stays visible after the foreign cancellation; the matching cancellation follows.
       ok(((Button)typeof(LanConnectionForm).GetField("approve",BindingFlags.Instance|BindingFlags.NonPublic)!.GetValue(form)!).Visible);
-      using(var local=JsonDocument.Parse(JsonSerializer.Serialize(new{@event="request-cancelled",v=2,sessionId=session,requestId,sessionHash=hash,state="rejected"})))
-       changed.Invoke(form,new object[]{local.RootElement.Clone()});
+      using(var matchingCancel=JsonDocument.Parse(JsonSerializer.Serialize(new{@event="request-cancelled",v=2,sessionId=session,requestId,sessionHash=hash,state="rejected"})))
+       changed.Invoke(form,new object[]{matchingCancel.RootElement.Clone()});
       break;
      case 5:
       // The matching cancellation hides approve, clears current and reports the kitchen-kept
