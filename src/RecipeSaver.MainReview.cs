@@ -72,26 +72,26 @@ internal static class RecipeSaverMainReviewTests
                 TimeSpan.FromMilliseconds(timeout), TimeSpan.FromMilliseconds(1), TimeSpan.FromMilliseconds(3));
 
         var receipt = new RecipeSaverReceipt("recipe.test-main-1", "/framework/?importRecipeId=recipe.test-main-1");
-        var build = AppConfiguration.LaunchAddress("main-review-test");
-        check(RecipeSaverProtocol.MainReviewDocument(build, receipt, build), "main review accepts exact native launch metadata without navigating");
-        check(RecipeSaverProtocol.MainReviewDocument(new Uri(AppConfiguration.AppOrigin, "framework").AbsoluteUri, receipt, build), "main review accepts canonical framework without trailing slash");
-        check(RecipeSaverProtocol.MainReviewDocument(new Uri(AppConfiguration.AppOrigin, "framework/").AbsoluteUri, receipt, build), "main review accepts canonical framework after history cleanup");
-        check(RecipeSaverProtocol.MainReviewDocument(new Uri(AppConfiguration.AppOrigin, receipt.FrameworkEditUrl).AbsoluteUri, receipt, build), "main review accepts its exact import receipt URL");
+        var launchAddress = AppConfiguration.LaunchAddress("main-review-test");
+        check(RecipeSaverProtocol.MainReviewDocument(launchAddress, receipt, launchAddress), "main review accepts exact native launch metadata without navigating");
+        check(RecipeSaverProtocol.MainReviewDocument(new Uri(AppConfiguration.AppOrigin, "framework").AbsoluteUri, receipt, launchAddress), "main review accepts canonical framework without trailing slash");
+        check(RecipeSaverProtocol.MainReviewDocument(new Uri(AppConfiguration.AppOrigin, "framework/").AbsoluteUri, receipt, launchAddress), "main review accepts canonical framework after history cleanup");
+        check(RecipeSaverProtocol.MainReviewDocument(new Uri(AppConfiguration.AppOrigin, receipt.FrameworkEditUrl).AbsoluteUri, receipt, launchAddress), "main review accepts its exact import receipt URL");
         const string helpBase = "framework/?screen=help";
         var absoluteHelpBase = new Uri(AppConfiguration.AppOrigin, helpBase).AbsoluteUri;
         foreach (var helpUrl in new[] { absoluteHelpBase, absoluteHelpBase + "&helpChapter=connections", absoluteHelpBase + "&helpChapter=connections&helpTopic=help-connections-process-gemini-on-android-full-guide" })
         {
-            check(RecipeSaverProtocol.MainReviewDocument(helpUrl, receipt, build), "main review accepts shell-owned canonical Help chapter or search-result URL " + helpUrl.Length);
+            check(RecipeSaverProtocol.MainReviewDocument(helpUrl, receipt, launchAddress), "main review accepts shell-owned canonical Help chapter or search-result URL " + helpUrl.Length);
         }
-        check(RecipeSaverProtocol.MainReviewDocument(absoluteHelpBase + "&helpChapter=future-content-chapter", receipt, build), "future safe Help chapter remains in owned document and uses existing fallback without native whitelist");
-        check(RecipeSaverProtocol.MainReviewDocument(absoluteHelpBase + "&helpChapter=connections&helpTopic=help-recipes-future-topic", receipt, build), "safe unmatched Help topic remains an owned document without weakening exact loaded receipt requirement");
-        foreach (var bad in new[] { absoluteHelpBase + "&next=https://evil.test", absoluteHelpBase + "&screen=help", absoluteHelpBase + "#other", absoluteHelpBase + "&helpTopic=help-connections-top", absoluteHelpBase + "&helpChapter=", absoluteHelpBase + "&helpChapter=connections&helpChapter=home", absoluteHelpBase + "&helpChapter=connections&helpTopic=", absoluteHelpBase + "&helpChapter=connections&helpTopic=javascript:alert(1)", absoluteHelpBase + "&helpChapter=connections&helpTopic=help-connections-top&command=evil", absoluteHelpBase + "&helpChapter=" + new string('a', 65), absoluteHelpBase + "&helpChapter=connections&helpTopic=help-" + new string('a', 257), absoluteHelpBase.Replace("127.0.0.1", "localhost"), absoluteHelpBase.Replace("http:", "https:"), absoluteHelpBase.Replace("/framework/", "/settings/"), absoluteHelpBase.Replace("screen=help", "screen=shop"), absoluteHelpBase + "&caldevoWindowsVersion=evil", build + "&screen=help" })
+        check(RecipeSaverProtocol.MainReviewDocument(absoluteHelpBase + "&helpChapter=future-content-chapter", receipt, launchAddress), "future safe Help chapter remains in owned document and uses existing fallback without native whitelist");
+        check(RecipeSaverProtocol.MainReviewDocument(absoluteHelpBase + "&helpChapter=connections&helpTopic=help-recipes-future-topic", receipt, launchAddress), "safe unmatched Help topic remains an owned document without weakening exact loaded receipt requirement");
+        foreach (var bad in new[] { absoluteHelpBase + "&next=https://evil.test", absoluteHelpBase + "&screen=help", absoluteHelpBase + "#other", absoluteHelpBase + "&helpTopic=help-connections-top", absoluteHelpBase + "&helpChapter=", absoluteHelpBase + "&helpChapter=connections&helpChapter=home", absoluteHelpBase + "&helpChapter=connections&helpTopic=", absoluteHelpBase + "&helpChapter=connections&helpTopic=javascript:alert(1)", absoluteHelpBase + "&helpChapter=connections&helpTopic=help-connections-top&command=evil", absoluteHelpBase + "&helpChapter=" + new string('a', 65), absoluteHelpBase + "&helpChapter=connections&helpTopic=help-" + new string('a', 257), absoluteHelpBase.Replace("127.0.0.1", "localhost"), absoluteHelpBase.Replace("http:", "https:"), absoluteHelpBase.Replace("/framework/", "/settings/"), absoluteHelpBase.Replace("screen=help", "screen=shop"), absoluteHelpBase + "&caldevoWindowsVersion=evil", launchAddress + "&screen=help" })
         {
-            check(!RecipeSaverProtocol.MainReviewDocument(bad, receipt, build), "main review rejects malformed mixed or expanded Help query " + bad.Length);
+            check(!RecipeSaverProtocol.MainReviewDocument(bad, receipt, launchAddress), "main review rejects malformed mixed or expanded Help query " + bad.Length);
         }
-        foreach (var bad in new[] { "https://evil.test/framework", new Uri(AppConfiguration.AppOrigin, "framework?command=evil").AbsoluteUri, new Uri(AppConfiguration.AppOrigin, "framework/?importRecipeId=other").AbsoluteUri, new Uri(AppConfiguration.AppOrigin, "settings").AbsoluteUri, build + "&command=evil", build.Replace("main-review-test", "other-build"), build.Replace("127.0.0.1", "localhost"), build.Replace("http:", "https:"), build + "#other" })
+        foreach (var bad in new[] { "https://evil.test/framework", new Uri(AppConfiguration.AppOrigin, "framework?command=evil").AbsoluteUri, new Uri(AppConfiguration.AppOrigin, "framework/?importRecipeId=other").AbsoluteUri, new Uri(AppConfiguration.AppOrigin, "settings").AbsoluteUri, launchAddress + "&command=evil", launchAddress.Replace("main-review-test", "other-build"), launchAddress.Replace("127.0.0.1", "localhost"), launchAddress.Replace("http:", "https:"), launchAddress + "#other" })
         {
-            check(!RecipeSaverProtocol.MainReviewDocument(bad, receipt, build), "main review rejects changed origin path query or build " + bad.Length);
+            check(!RecipeSaverProtocol.MainReviewDocument(bad, receipt, launchAddress), "main review rejects changed origin path query or build " + bad.Length);
         }
         var posts = 0;
         check(await Accept(() => true, () => posts++, _ => Task.FromResult(true), default, 100) && posts == 0,

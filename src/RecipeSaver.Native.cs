@@ -26,8 +26,7 @@ internal static class RecipeSaverProtocol
     internal const string HostName = "com.caldevo.ai.recipe_saver";
     internal const string ExtensionOrigin = "chrome-extension://hahoelepdmdndpdbchlajecldfpjjnlb/";
     /// <summary>
-    /// Limits the extension's request, the host's forwarded copy of it, and, through the journal's
-    /// 256-entry cap, the request count it can hold.
+    /// Limits the extension's request, the payload inside it and the host's forwarded copy of it.
     /// </summary>
     internal const int MaxInput = 12 * 1024 * 1024;
     /// <summary>
@@ -428,10 +427,10 @@ internal static class RecipeSaverNativeHost
 internal static class RecipeSaverPipe
 {
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeServerProcessId(nint pipe, out uint process);
+    private static extern bool GetNamedPipeServerProcessId(nint pipe, out uint processId);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeClientProcessId(nint pipe, out uint process);
+    private static extern bool GetNamedPipeClientProcessId(nint pipe, out uint processId);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool OpenProcessToken(nint process, uint access, out nint token);
@@ -478,15 +477,15 @@ internal static class RecipeSaverPipe
         try
         {
             var result = server
-                ? GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out var process)
-                : GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out process);
+                ? GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out var processId)
+                : GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out processId);
             if (!result)
             {
                 return false;
             }
             // The checked cast throws for ids above int.MaxValue, and the catch below turns that
             // into false.
-            using var peer = Process.GetProcessById(checked((int)process));
+            using var peer = Process.GetProcessById(checked((int)processId));
             using var current = WindowsIdentity.GetCurrent();
             if (peer.HasExited
                 || peer.SessionId != Process.GetCurrentProcess().SessionId
@@ -637,9 +636,9 @@ internal sealed class RecipeSaverJournal
             throw new InvalidDataException();
         }
         // Stored receipts must satisfy the same id and address rules as live app replies.
-        foreach (var receipt in this.entries.Where(entry => entry.Receipt is not null))
+        foreach (var entry in this.entries.Where(entry => entry.Receipt is not null))
         {
-            Validate(receipt.Receipt!);
+            Validate(entry.Receipt!);
         }
     }
 
@@ -725,14 +724,14 @@ internal sealed class RecipeSaverJournal
         RecipeSaverPaths.RequireSafeDirectory(directory);
         Directory.CreateDirectory(directory);
         RecipeSaverPaths.RequireSafeFile(this.path);
-        var pending = this.path + ".new";
-        RecipeSaverPaths.RequireSafeFile(pending);
-        using (var stream = new FileStream(pending, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+        var temporary = this.path + ".new";
+        RecipeSaverPaths.RequireSafeFile(temporary);
+        using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
         {
             JsonSerializer.Serialize(stream, this.entries);
             stream.Flush(flushToDisk: true);
         }
-        File.Move(pending, this.path, overwrite: true);
+        File.Move(temporary, this.path, overwrite: true);
     }
 
     /// <summary>

@@ -169,26 +169,26 @@ internal static class RecipeSaverNativeTests
             {
                 // The limit is 12,582,912 bytes, which is 12 × 1024 × 1024. Writing and reading
                 // with the same limit checks the 4-byte prefix and the UTF-8 body end to end.
-                await RecipeSaverProtocol.WriteAsync(frame, CapturePayload(request.RequestId, "captured ingredient"), 12582912, token);
+                await RecipeSaverProtocol.WriteAsync(frame, CapturePayload(request.RequestId, "captured ingredient"), RecipeSaverProtocol.MaxInput, token);
                 frame.Position = 0;
-                Assert(RecipeSaverProtocol.Parse(await RecipeSaverProtocol.ReadAsync(frame, 12582912, token)).RequestId == request.RequestId, "framed UTF8 roundtrip");
+                Assert(RecipeSaverProtocol.Parse(await RecipeSaverProtocol.ReadAsync(frame, RecipeSaverProtocol.MaxInput, token)).RequestId == request.RequestId, "framed UTF8 roundtrip");
             }
             // A zero length, one byte over the limit, and the largest `uint` must all be rejected
             // from the header alone. The stream holds nothing after the prefix.
             foreach (uint length in new[] { 0u, 12582913u, uint.MaxValue })
             {
                 var prefix = new byte[4]; BinaryPrimitives.WriteUInt32LittleEndian(prefix, length);
-                await Rejected(async () => { using var invalid = new MemoryStream(prefix); await RecipeSaverProtocol.ReadAsync(invalid, 12582912, token); }, "invalid or oversized frame rejected " + length);
+                await Rejected(async () => { using var invalid = new MemoryStream(prefix); await RecipeSaverProtocol.ReadAsync(invalid, RecipeSaverProtocol.MaxInput, token); }, "invalid or oversized frame rejected " + length);
             }
             // Only 2 of the 4 header bytes are present.
-            await Rejected(async () => { using var invalid = new MemoryStream(new byte[] { 1, 0 }); await RecipeSaverProtocol.ReadAsync(invalid, 12582912, token); }, "truncated frame header rejected");
+            await Rejected(async () => { using var invalid = new MemoryStream(new byte[] { 1, 0 }); await RecipeSaverProtocol.ReadAsync(invalid, RecipeSaverProtocol.MaxInput, token); }, "truncated frame header rejected");
             // The header declares 10 body bytes, but only one follows.
-            await Rejected(async () => { using var invalid = new MemoryStream(new byte[] { 10, 0, 0, 0, (byte)'{' }); await RecipeSaverProtocol.ReadAsync(invalid, 12582912, token); }, "truncated frame body rejected");
+            await Rejected(async () => { using var invalid = new MemoryStream(new byte[] { 10, 0, 0, 0, (byte)'{' }); await RecipeSaverProtocol.ReadAsync(invalid, RecipeSaverProtocol.MaxInput, token); }, "truncated frame body rejected");
             // The frame is complete but its single-byte body "{" is not valid JSON.
-            await Rejected(async () => { using var invalid = new MemoryStream(new byte[] { 1, 0, 0, 0, (byte)'{' }); await RecipeSaverProtocol.ReadAsync(invalid, 12582912, token); }, "malformed JSON rejected");
+            await Rejected(async () => { using var invalid = new MemoryStream(new byte[] { 1, 0, 0, 0, (byte)'{' }); await RecipeSaverProtocol.ReadAsync(invalid, RecipeSaverProtocol.MaxInput, token); }, "malformed JSON rejected");
             // The string alone is 1,048,576 characters, and the JSON wrapper pushes the encoded
             // frame past the 1,048,576-byte write limit.
-            await Rejected(async () => { using var invalid = new MemoryStream(); await RecipeSaverProtocol.WriteAsync(invalid, new { message = new string('x', 1048576) }, 1048576, token); }, "oversized response rejected");
+            await Rejected(async () => { using var invalid = new MemoryStream(); await RecipeSaverProtocol.WriteAsync(invalid, new { message = new string('x', RecipeSaverProtocol.MaxOutput) }, RecipeSaverProtocol.MaxOutput, token); }, "oversized response rejected");
             var receipt = new RecipeSaverReceipt("recipe.test-1", "/framework/?importRecipeId=recipe.test-1");
             Assert(RecipeSaverProtocol.Receipt(JsonSerializer.SerializeToElement(new { ok = true, recipeId = receipt.RecipeId, frameworkEditUrl = receipt.FrameworkEditUrl })) == receipt, "exact relative framework receipt accepted");
             // The absolute URL is built by resolving the relative edit URL against the app origin,
@@ -237,13 +237,13 @@ internal static class RecipeSaverNativeTests
             // Review returns false after a post, so the result must not be ok. The draft's receipt
             // is still kept for the retry below.
             Assert(!RecipeSaverNativeTests.Ok(await RecipeSaverTransfer.AcceptAsync(cancelledRequest, journal, (_, _) => { posts++; return Task.FromResult(receipt); }, (_, _) => Task.FromResult(false), token)), "review timeout never reports success");
-            var secondPosts = posts;
-            Assert(RecipeSaverNativeTests.Ok(await RecipeSaverTransfer.AcceptAsync(cancelledRequest, journal, (_, _) => { posts++; return Task.FromResult(receipt); }, (value, _) => { reviews++; return Task.FromResult(value == receipt); }, token)) && posts == secondPosts, "review retry opens retained draft without duplicate POST");
+            var postsBeforeRetry = posts;
+            Assert(RecipeSaverNativeTests.Ok(await RecipeSaverTransfer.AcceptAsync(cancelledRequest, journal, (_, _) => { posts++; return Task.FromResult(receipt); }, (value, _) => { reviews++; return Task.FromResult(value == receipt); }, token)) && posts == postsBeforeRetry, "review retry opens retained draft without duplicate POST");
             var interruptedRequest = RecipeSaverProtocol.Parse(CapturePayload(Guid.NewGuid().ToString(), "captured ingredient"));
             // `Begin` records a transfer as started with no receipt. A new journal on the same
             // folder must refuse to post again, because the first post's outcome is unknown.
             journal.Begin(interruptedRequest);
-            Assert(!RecipeSaverNativeTests.Ok(await RecipeSaverTransfer.AcceptAsync(interruptedRequest, new RecipeSaverJournal(receiptDirectory), (_, _) => { posts++; return Task.FromResult(receipt); }, (value, _) => { reviews++; return Task.FromResult(value == receipt); }, token)) && posts == secondPosts, "interrupted POST is fenced across restart");
+            Assert(!RecipeSaverNativeTests.Ok(await RecipeSaverTransfer.AcceptAsync(interruptedRequest, new RecipeSaverJournal(receiptDirectory), (_, _) => { posts++; return Task.FromResult(receipt); }, (value, _) => { reviews++; return Task.FromResult(value == receipt); }, token)) && posts == postsBeforeRetry, "interrupted POST is fenced across restart");
             var persisted = File.ReadAllText(Path.Combine(receiptDirectory, "recipe-saver-receipts.v1.json"));
             // The journal should hold only identifiers and receipts; the selected text and the
             // source host must not appear in it.
@@ -269,9 +269,9 @@ internal static class RecipeSaverNativeTests
                 Assert(RecipeSaverPipe.TrustedPeer(server, false) && RecipeSaverPipe.TrustedPeer(client, true), "isolated pipe authenticates exact executable current user and session both ways");
                 // The read starts before the write so the server can take in the frame while the
                 // client writes, instead of the write filling the pipe buffer first.
-                var peerResponse = RecipeSaverProtocol.ReadAsync(server, 12582912, token);
-                await RecipeSaverProtocol.WriteAsync(client, CapturePayload(request.RequestId, "captured ingredient"), 12582912, token);
-                Assert(RecipeSaverProtocol.Parse(await peerResponse).RequestId == request.RequestId, "bounded frames work over actual isolated current-user-only pipe");
+                var serverRead = RecipeSaverProtocol.ReadAsync(server, RecipeSaverProtocol.MaxInput, token);
+                await RecipeSaverProtocol.WriteAsync(client, CapturePayload(request.RequestId, "captured ingredient"), RecipeSaverProtocol.MaxInput, token);
+                Assert(RecipeSaverProtocol.Parse(await serverRead).RequestId == request.RequestId, "bounded frames work over actual isolated current-user-only pipe");
             }
             // Writes the success result with every check name. It also records the receipt query
             // produced for a sample main-review receipt, plus fixed flags.
