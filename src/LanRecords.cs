@@ -2,10 +2,6 @@
  * Immutable positional records describe paired devices, the sharing state that holds them, network
  * interface entries and test settings.
  */
-using System.Net.Sockets;
-using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 namespace CyreMex.Windows;
 
 /// <summary>
