@@ -84,7 +84,7 @@ internal static class ApplicationMutexOwnershipTests {
                     checks);
                 // Goes through the AbandonedMutexException branch of TryAcquire.
                 Pass(ApplicationMutexOwnership.TryAcquire(
-                        TestPrefix + abandonedScope, out var recovered),
+                        abandonedName, out var recovered),
                     "Abandoned ownership is recovered safely.",
                     checks);
                 try {
